@@ -3,14 +3,12 @@ using System.Data;
 using System.Collections.Generic;
 using Oracle.DataAccess.Client;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
-using Oracle.DataAccess.Types;
 using System.Text;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
-using Brisalin.LANLEVO.PRD.Service.WCFDataModels;
 
 namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 {
-    public class PCModuleLogicDAL
+    public partial class PCModuleLogicDAL
     {
         /// <summary>
         /// 卸模

@@ -9,7 +9,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 	/// <summary>
 	/// PCModuleLogicDAL.
 	/// </summary>
-	public class PCModuleLogicDAL
+	public partial class PCModuleLogicDAL
 	{
 		public static int SaveClassesSetting(ClassesSettingEntity setEntity,DataTable dtClassesSetting, SUserInfo sUserInfo)
 		{

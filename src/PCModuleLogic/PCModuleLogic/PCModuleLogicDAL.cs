@@ -6,11 +6,10 @@ using Brisalin.LANLEVO.PRD.Basics.DataAccess;
 using System.Data;
 using Oracle.DataAccess.Client;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
-using Brisalin.LANLEVO.PRD.BaseResources.CommonLib;
 
 namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 {
-    public class PCModuleLogicDAL
+    public partial class PCModuleLogicDAL
     {
         /// <summary>
         /// 更新注浆线批准记录

@@ -4,12 +4,11 @@ using System.Linq;
 using System.Text;
 using System.Data;
 using Brisalin.LANLEVO.PRD.Basics.BaseResources;
-using Brisalin.LANLEVO.PRD.Basics.BaseResources.Constant;
+using static Brisalin.LANLEVO.PRD.Basics.BaseResources.Constant;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
 using Brisalin.LANLEVO.PRD.WCF.DataModels;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
 using Brisalin.LANLEVO.PRD.Service.CommonModuleLogic;
-using Brisalin.LANLEVO.PRD.WCF.DataModels.ConfigModule;
 
 namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 {

@@ -10,7 +10,6 @@ using Brisalin.LANLEVO.PRD.WCF.DataModels;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
 using Brisalin.LANLEVO.PRD.Basics.BaseResources;
-using Brisalin.LANLEVO.PRD.Basics.BaseResources.Common;
 using System.Data.Common;
 
 namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
@@ -18,7 +17,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
     /// <summary>
     /// PCModuleLogicDAL 的摘要说明
     /// </summary>
-    public class PCModuleLogicDAL
+    public partial class PCModuleLogicDAL
     {
         //故障模具换上之后——更换模具功能，在原成型线关闭该模具，在新成型线登记该模具
         /// <summary>

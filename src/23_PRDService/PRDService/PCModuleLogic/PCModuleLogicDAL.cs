@@ -5,7 +5,6 @@ using Oracle.DataAccess.Client;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
 using Brisalin.LANLEVO.PRD.WCF.DataModels;
-using Brisalin.LANLEVO.PRD.Basics.Resources;
 using System.Data.SqlClient;
 using Brisalin.LANLEVO.PRD.Service.CommonModuleLogic;
 
@@ -14,7 +13,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
     /// <summary>
     /// 生产中心模块逻辑处理类
     /// </summary>
-    public class PCModuleLogicDAL
+    public partial class PCModuleLogicDAL
     {
         public static int SaveProductionLine2(ProductionLineEntity productionLine, SUserInfo sUserInfo)
         {

@@ -15,7 +15,7 @@ using Brisalin.LANLEVO.PRD.Service.CommonModuleLogic;
 
 namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 {
-    public class PCModuleLogicDAL
+    public partial class PCModuleLogicDAL
     {
         /// <summary>
         /// 更换模具

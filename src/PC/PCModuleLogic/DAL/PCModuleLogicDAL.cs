@@ -3,13 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Text;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
-using Brisalin.LANLEVO.PRD.Basics.DataAccess.SqlHelper;
-using Brisalin.LANLEVO.PRD.Basics.FrameWork;
-using Brisalin.LANLEVO.PRD.Basics.OperLog;
-using Brisalin.LANLEVO.PRD.Basics.Resources;
-using Brisalin.LANLEVO.PRD.Service.DataManagement.BaseDataService;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
-using Brisalin.LANLEVO.Service.Tools.Web;
 using Oracle.DataAccess.Client;
 
 
@@ -18,7 +12,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
     /// <summary>
     /// PCLogicDAL 的摘要说明
     /// </summary>
-    public class PCModuleLogicDAL
+    public partial class PCModuleLogicDAL
     {
         /// <summary>/// 整线变产或者挂模到模仁     /// </summary>
         public static int UpdateAllLineStartGroutingLineDetail(DataTable dtGroutingLineDetail, int groutingLineID, DateTime lineOPTimeStamp, SUserInfo user)

@@ -7,7 +7,6 @@ using Brisalin.LANLEVO.PRD.Service.DataModels;
 using Brisalin.LANLEVO.PRD.WCF.DataModels;
 using System.Data;
 using Oracle.DataAccess.Client;
-using BaseResources.CommonData;
 using Brisalin.LANLEVO.PRD.Service.CommonModuleLogic;
 
 namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
@@ -15,7 +14,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
     /// <summary>
     /// 数字化生产-生产控制模块数据访问层
     /// </summary>
-    public class PCModuleLogicDAL
+    public partial class PCModuleLogicDAL
     {
         #region 整线
         #region 换模

@@ -5,7 +5,6 @@ using System.Data;
 using OracleDataAccessClient = Oracle.DataAccess.Client;
 
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
-using Brisalin.LANLEVO.PRD.Basics.Utilities;
 
 using Brisalin.LANLEVO.PRD.WCF.DataModels;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
@@ -14,7 +13,7 @@ using Brisalin.LANLEVO.PRD.Service.CommonModuleLogic;
 
 namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 {
-    public class PCModuleLogicDAL
+    public partial class PCModuleLogicDAL
     {
         /// <summary>
         /// 保存ProductionLine

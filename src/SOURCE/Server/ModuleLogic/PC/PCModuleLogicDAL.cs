@@ -5,13 +5,9 @@ using System.Text;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
 using Brisalin.LANLEVO.PRD.WCF.DataModels;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
-using Brisalin.LANLEVO.PRD.Service.PCModuleLogic.DataModels;
 using Brisalin.LANLEVO.PRD.Basics.BaseResources;
-using Brisalin.LANLEVO.PRD.Basics.BaseResources.Cache;
 using System.Data;
-using Brisalin.LANLEVO.PRD.Basics.BaseResources.Message;
 using Brisalin.LANLEVO.PRD.Service.CommonModuleLogic;
-using Brisalin.LANLEVO.PRD.Basics.BaseResources.LogFactory;
 using Oracle.DataAccess.Client;
 
 namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic

@@ -6,7 +6,7 @@ using Oracle.DataAccess.Client;
 using System.Data;
 using System.Data.Common;
 using Brisalin.LANLEVO.PRD.Basics.BaseResources;
-using Brisalin.LANLEVO.PRD.Basics.BaseResources.Constant;
+using static Brisalin.LANLEVO.PRD.Basics.BaseResources.Constant;
 using Brisalin.LANLEVO.PRD.WCF.DataModels;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
 using Brisalin.LANLEVO.PRD.Service.CommonModuleLogic;
