@@ -25,6 +25,6 @@ CREATE USER IF NOT EXISTS 'pc'@'localhost' IDENTIFIED BY 'pc';
 GRANT ALL ON *.* TO 'pc'@'127.0.0.1'; GRANT ALL ON *.* TO 'pc'@'localhost';
 DROP DATABASE IF EXISTS \`$DB\`; CREATE DATABASE \`$DB\` CHARACTER SET utf8mb4 COLLATE utf8mb4_general_ci;"
 for f in stubs/Oracle.DataAccess/oracle_functions.sql db/[0-9]*.sql; do
-    mariadb --init-command="SET sql_mode='ORACLE'" "$DB" < "$f"
+    mariadb --init-command="SET sql_mode='ORACLE,EMPTY_STRING_IS_NULL'" "$DB" < "$f"
 done
 echo "database $DB ready"

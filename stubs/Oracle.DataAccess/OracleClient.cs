@@ -1,6 +1,6 @@
 // Stand-in for ODP.NET (Oracle.DataAccess.Client), which is not served here.
 // It holds only the members that the project calls and hands the work on to MySqlConnector,
-// against MariaDB in Oracle mode (sql_mode=ORACLE). It rewrites the Oracle forms that MariaDB
+// against MariaDB in Oracle mode (sql_mode=ORACLE, and EMPTY_STRING_IS_NULL as Oracle stores '' as NULL). It rewrites the Oracle forms that MariaDB
 // lacks (:name placeholders, DELETE without FROM, listagg ... within group) and binds parameters
 // by name as the project's code expects. trunc() and to_date() come from oracle_functions.sql.
 using System;
@@ -105,7 +105,7 @@ namespace Oracle.DataAccess.Client
         public void Open()
         {
             Inner.Open();
-            using (MySqlCommand cmd = new MySqlCommand("SET SESSION sql_mode='ORACLE'", Inner))
+            using (MySqlCommand cmd = new MySqlCommand("SET SESSION sql_mode='ORACLE,EMPTY_STRING_IS_NULL'", Inner))
             {
                 cmd.ExecuteNonQuery();
             }
