@@ -9,7 +9,7 @@ namespace Brisalin.LANLEVO.PRD.WCF.DataModels
     public class ProductionLineEntity
     {
         /// <summary>产线ID</summary>
-        public int? ProductionLineID { get; set; }
+        public int ProductionLineID { get; set; }
 
         /// <summary>产线编码</summary>
         public string ProductionLineCode { get; set; }
