@@ -169,3 +169,94 @@ CREATE TABLE TP_PC_GMouldHistory (
   CreateTime           DATE DEFAULT SYSDATE,
   CreateUserID         INT
 );
+
+DELIMITER $$
+-- 成型线查询: a null parameter does not filter; codes and names match by part; with PurviewType
+-- (not 0) only the lines that the user holds in TP_MST_UserPurview under that type (PurviewID = line).
+-- DailyTime and BindBarCode* belong to the daily report and barcode screens: taken, not used here.
+CREATE OR REPLACE PROCEDURE PRO_PC_GetGroutingLine(
+  GroutingLineID     IN NUMBER,
+  GroutingLineIDS    IN VARCHAR2,
+  BuildingNo         IN VARCHAR2,
+  FloorNo            IN VARCHAR2,
+  GroutingLineNo     IN VARCHAR2,
+  GroutingLineCode   IN VARCHAR2,
+  GroutingLineName   IN VARCHAR2,
+  GMouldTypeID       IN NUMBER,
+  BeginUsedDateStart IN DATE,
+  BeginUsedDateEnd   IN DATE,
+  EndUsedDateStart   IN DATE,
+  EndUsedDateEnd     IN DATE,
+  GMouldStatus       IN NUMBER,
+  remarks            IN VARCHAR2,
+  AccountID          IN NUMBER,
+  ValueFlag2         IN VARCHAR2,
+  UserId             IN NUMBER,
+  PurviewType        IN NUMBER,
+  DailyTime          IN DATE,
+  BindBarCodeflag    IN NUMBER,
+  BindBarCodeTime    IN DATE,
+  BindBarCodeTimeEnd IN DATE,
+  UserCode           IN VARCHAR2
+) AS
+BEGIN
+  SELECT gl.*, mt.GMouldTypeName, u.UserCode, u.UserName, mu.UserName AS MonitorName, gs.GMouldStatusName
+    FROM TP_PC_GroutingLine gl
+    LEFT JOIN TP_MST_GMouldType mt ON mt.GMouldTypeID = gl.GMouldTypeID
+    LEFT JOIN TP_MST_User u ON u.UserID = gl.UserID
+    LEFT JOIN TP_MST_User mu ON mu.UserID = gl.MonitorID
+    LEFT JOIN TP_SYS_GMouldStatus gs ON gs.GMouldStatusID = gl.GMouldStatus
+   WHERE gl.AccountID = AccountID
+     AND (GroutingLineID IS NULL OR gl.GroutingLineID = GroutingLineID)
+     AND (GroutingLineIDS IS NULL OR instr(',' || GroutingLineIDS || ',', ',' || gl.GroutingLineID || ',') > 0)
+     AND (BuildingNo IS NULL OR instr(gl.BuildingNo, BuildingNo) > 0)
+     AND (FloorNo IS NULL OR instr(gl.FloorNo, FloorNo) > 0)
+     AND (GroutingLineNo IS NULL OR instr(gl.GroutingLineNo, GroutingLineNo) > 0)
+     AND (GroutingLineCode IS NULL OR instr(gl.GroutingLineCode, GroutingLineCode) > 0)
+     AND (GroutingLineName IS NULL OR instr(gl.GroutingLineName, GroutingLineName) > 0)
+     AND (GMouldTypeID IS NULL OR gl.GMouldTypeID = GMouldTypeID)
+     AND (BeginUsedDateStart IS NULL OR gl.BeginUsedDate >= trunc(BeginUsedDateStart))
+     AND (BeginUsedDateEnd IS NULL OR gl.BeginUsedDate <= BeginUsedDateEnd)
+     AND (EndUsedDateStart IS NULL OR gl.EndUsedDate >= trunc(EndUsedDateStart))
+     AND (EndUsedDateEnd IS NULL OR gl.EndUsedDate <= EndUsedDateEnd)
+     AND (GMouldStatus IS NULL OR gl.GMouldStatus = GMouldStatus)
+     AND (remarks IS NULL OR instr(gl.Remarks, remarks) > 0)
+     AND (ValueFlag2 IS NULL OR gl.ValueFlag = ValueFlag2)
+     AND (UserCode IS NULL OR instr(u.UserCode, UserCode) > 0)
+     AND (nvl(PurviewType, 0) = 0 OR EXISTS (SELECT 1 FROM TP_MST_UserPurview up
+           WHERE up.UserID = UserId AND up.PurviewType = PurviewType AND up.PurviewID = gl.GroutingLineID))
+   ORDER BY gl.GroutingLineCode;
+END;
+$$
+
+-- 成型线的模位: one line by GroutingLineID, or those of the comma list GroutingLineIDS (both null:
+-- all lines of the account); valid positions only; with PurviewTypeId (not 0) only the lines that
+-- UserID holds under that type. LineOPTimeStamp is the line's, which the position jobs check.
+CREATE OR REPLACE PROCEDURE PRO_PC_GetGLineDetailByMainId(
+  GroutingLineID  IN NUMBER,
+  GroutingLineIDS IN VARCHAR2,
+  AccountID       IN NUMBER,
+  PurviewTypeId   IN NUMBER,
+  UserID          IN NUMBER
+) AS
+BEGIN
+  SELECT gld.GroutingLineDetailID, gld.GroutingLineID, gl.GroutingLineCode, gl.GroutingLineName,
+         gld.GroutingMouldCode, gld.GoodsID, g.GoodsCode, g.GoodsName,
+         gld.MouldSource, gld.MouldID, gld.MouldCode, gld.MouldOutputNo,
+         gld.StandardGroutingCount, gld.GroutingCount, gld.GMouldStatus, gs.GMouldStatusName,
+         gld.BeginUsedDate, gld.EndUsedDate, gld.LastGMouldRecordID, gld.Remarks, gld.ValueFlag,
+         gld.OPTimeStamp, gl.OPTimeStamp AS LineOPTimeStamp
+    FROM TP_PC_GroutingLineDetail gld
+   INNER JOIN TP_PC_GroutingLine gl ON gl.GroutingLineID = gld.GroutingLineID
+    LEFT JOIN TP_MST_Goods g ON g.GoodsID = gld.GoodsID
+    LEFT JOIN TP_SYS_GMouldStatus gs ON gs.GMouldStatusID = gld.GMouldStatus
+   WHERE gld.AccountID = AccountID
+     AND gld.ValueFlag = 1
+     AND (GroutingLineID IS NULL OR gld.GroutingLineID = GroutingLineID)
+     AND (GroutingLineIDS IS NULL OR instr(',' || GroutingLineIDS || ',', ',' || gld.GroutingLineID || ',') > 0)
+     AND (nvl(PurviewTypeId, 0) = 0 OR EXISTS (SELECT 1 FROM TP_MST_UserPurview up
+           WHERE up.UserID = UserID AND up.PurviewType = PurviewTypeId AND up.PurviewID = gld.GroutingLineID))
+   ORDER BY gld.GroutingLineID, gld.GroutingMouldCode;
+END;
+$$
+DELIMITER ;
