@@ -94,6 +94,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                             {
                                 ls.Add(mouldTableRow["mouldbarcode"].ToString());
                             }
+                            dBTransactionMes.Rollback();
+                            dBTransactionMes.Disconnect();
                             result.Status = Constant.ServiceResultStatus.Fail;
                             result.OtherStatus = -100;
                             result.Message = "以下模具的状态不是【在库】或【待产】，不能添加到成型线。" + Environment.NewLine + string.Join(",", ls);
