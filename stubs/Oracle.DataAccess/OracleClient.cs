@@ -1,7 +1,7 @@
 // Stand-in for ODP.NET (Oracle.DataAccess.Client), which is not served here.
 // It holds only the members that the project calls and hands the work on to MySqlConnector,
 // against MariaDB in Oracle mode (sql_mode=ORACLE). It rewrites the Oracle forms that MariaDB
-// lacks (:name placeholders, DELETE without FROM, listagg ... within group) and binds parameters
+// lacks (:name placeholders, DELETE without FROM, listagg ... within group, to_char(x) of one argument) and binds parameters
 // by name as the project's code expects. trunc() and to_date() come from oracle_functions.sql.
 using System;
 using System.Collections.Generic;
@@ -249,6 +249,7 @@ namespace Oracle.DataAccess.Client
         private static readonly Regex Placeholder = new Regex(@"(?<![:\w]):([A-Za-z_][A-Za-z0-9_]*)", RegexOptions.Compiled);
         private static readonly Regex DeleteWithoutFrom = new Regex(@"^(\s*delete)\s+(?!from\b)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex ListAgg = new Regex(@"listagg\s*\((?<expr>(?>[^()]+|\((?<d>)|\)(?<-d>))*?)\s*,\s*(?<sep>'[^']*')\s*\)\s*within\s+group\s*\(\s*order\s+by\s+(?<order>(?>[^()]+|\((?<d>)|\)(?<-d>))*)\)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex ToCharOneArg = new Regex(@"\bto_char\s*\((?<expr>[^(),]+)\)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
         /// Rewrites the Oracle forms that MariaDB lacks, outside quoted literals, and binds each
@@ -278,7 +279,7 @@ namespace Oracle.DataAccess.Client
                     return bound;
                 }));
             }
-            string text = DeleteWithoutFrom.Replace(sb.ToString(), "$1 FROM ");
+            string text = ToCharOneArg.Replace(DeleteWithoutFrom.Replace(sb.ToString(), "$1 FROM "), "cast(${expr} as char)");
             return ListAgg.Replace(text, m => "group_concat(" + m.Groups["expr"].Value + " order by " + m.Groups["order"].Value + " separator " + m.Groups["sep"].Value + ")");
         }
     }
