@@ -1,8 +1,9 @@
 // Stand-in for ODP.NET (Oracle.DataAccess.Client), which is not served here.
 // It holds only the members that the project calls and hands the work on to MySqlConnector,
 // against MariaDB in Oracle mode (sql_mode=ORACLE). It rewrites the Oracle forms that MariaDB
-// lacks (:name placeholders, DELETE without FROM, listagg ... within group, to_char(x) of one argument) and binds parameters
-// by name as the project's code expects. trunc() and to_date() come from oracle_functions.sql.
+// lacks (:name placeholders, DELETE without FROM, listagg ... within group, one-argument to_char)
+// and binds parameters by name as the project's code expects. trunc() and to_date() come from
+// oracle_functions.sql.
 using System;
 using System.Collections.Generic;
 using System.Data;
