@@ -160,6 +160,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                             sbSql.Clear();
                             sbSql.Append("Select GMouldRecordID from TP_PC_GMouldRecord where ");
                             sbSql.Append(" GroutingLineDetailID=:GroutingLineDetailID and GroutingLineID=:GroutingLineID");
+                            sbSql.Append(" and GMouldRecordID<>" + GMouldRecordID);
                             sbSql.Append(" and AccountId=:AccountId Order by GMouldRecordID Desc");
                             OracleParameter[] param4 = new OracleParameter[]
                     {
