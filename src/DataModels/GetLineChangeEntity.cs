@@ -25,10 +25,10 @@ namespace Brisalin.LANLEVO.PRD.WCF.DataModels
         /// <summary>结束日期</summary>
         public DateTime? EndDate { get; set; }
 
-        /// <summary>变产前产品编码</summary>
+        /// <summary>变产后产品编码</summary>
         public string GoodSCodeA { get; set; }
 
-        /// <summary>变产后产品编码</summary>
+        /// <summary>变产前产品编码</summary>
         public string GoodsCodeB { get; set; }
     }
 }
