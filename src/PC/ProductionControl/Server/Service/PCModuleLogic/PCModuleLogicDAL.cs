@@ -150,6 +150,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 stringBuilder.Append("update TP_PC_GroutingLineDetail set ");
                 stringBuilder.Append("MouldCode =:MouldCode,");
                 stringBuilder.Append("GroutingCount =:GroutingCount,");
+                stringBuilder.Append("GMouldStatus =:GMouldStatus,");
                 stringBuilder.Append("BeginUsedDate =to_date(:BeginUsedDate,'yyyy-mm-dd hh24:mi:ss'),");
                 stringBuilder.Append("UpdateUserID =:UpdateUserID");
                 stringBuilder.Append(" where GroutingLineDetailID =:GroutingLineDetailID and OPTimeStamp=:OPTimeStamp");
