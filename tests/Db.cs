@@ -42,6 +42,14 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
             return user;
         }
 
+        /// <summary>Goods of the user's account; its code is "G" + id.</summary>
+        public static int NewGoods(SUserInfo user)
+        {
+            int id = NextId();
+            Exec("INSERT INTO TP_MST_Goods (GoodsID, GoodsCode, GoodsName, AccountID) VALUES (" + id + ", 'G" + id + "', 'Goods" + id + "', " + user.AccountID + ")");
+            return id;
+        }
+
         public static int Exec(string sql)
         {
             IDBTransaction db = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);

@@ -11,13 +11,6 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
     /// <summary>成型线维护(成型线、模位、成型工、模具)</summary>
     public class GroutingLineTests
     {
-        private static int NewGoods(SUserInfo user)
-        {
-            int id = Db.NextId();
-            Db.Exec("INSERT INTO TP_MST_Goods (GoodsID, GoodsCode, GoodsName, AccountID) VALUES (" + id + ", 'G" + id + "', 'Goods" + id + "', " + user.AccountID + ")");
-            return id;
-        }
-
         /// <summary>A physical mould (status 1 in stock, 2 in production, 3 waiting); its barcode is "B" + id.</summary>
         private static int NewMould(SUserInfo user, int goodsId, int status)
         {
@@ -137,7 +130,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void AddGroutingLineWritesTheLineAndItsPositions()
         {
             SUserInfo user = Db.NewUser();
-            int goods = NewGoods(user);
+            int goods = Db.NewGoods(user);
             string code = "L" + Db.NextId();
 
             int n = PCModuleLogicDAL.AddGroutingLine(NewLine(code), new List<GroutingLineDetailEntity> { Position(code + "-1", goods), Position(code + "-2", goods) }, user);
@@ -159,7 +152,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void AddGroutingLineNewWritesTheOperatorsAndTheirCount()
         {
             SUserInfo user = Db.NewUser();
-            int goods = NewGoods(user), op = NewOperator(user);
+            int goods = Db.NewGoods(user), op = NewOperator(user);
             string code = "L" + Db.NextId();
 
             int n = PCModuleLogicDAL.AddGroutingLine_New(NewLine(code), new List<GroutingLineDetailEntity> { Position(code + "-1", goods), Position(code + "-2", goods) }, Operators(op), user);
@@ -178,7 +171,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void AddGroutingLineNewLinePutsTheMouldsInProduction()
         {
             SUserInfo user = Db.NewUser();
-            int goods = NewGoods(user), op = NewOperator(user);
+            int goods = Db.NewGoods(user), op = NewOperator(user);
             int m1 = NewMould(user, goods, 1), m2 = NewMould(user, goods, 1);
             Db.Exec("INSERT INTO TP_PC_MouldOutput (MouldID, OutputNo) VALUES (" + m1 + ", 1)");
             string code = "L" + Db.NextId();
@@ -210,7 +203,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void UpdateGroutingLineChangesTheLineAndAddsPositions()
         {
             SUserInfo user = Db.NewUser();
-            int goods = NewGoods(user);
+            int goods = Db.NewGoods(user);
             string code = "L" + Db.NextId();
             PCModuleLogicDAL.AddGroutingLine(NewLine(code), new List<GroutingLineDetailEntity> { Position(code + "-1", goods) }, user);
             GroutingLineEntity line = Loaded(user, code);
@@ -227,7 +220,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void UpdateGroutingLineNewReplacesTheOperators()
         {
             SUserInfo user = Db.NewUser();
-            int goods = NewGoods(user), op1 = NewOperator(user), op2 = NewOperator(user);
+            int goods = Db.NewGoods(user), op1 = NewOperator(user), op2 = NewOperator(user);
             string code = "L" + Db.NextId();
             PCModuleLogicDAL.AddGroutingLine_New(NewLine(code), new List<GroutingLineDetailEntity> { Position(code + "-1", goods) }, Operators(op1), user);
             GroutingLineEntity line = Loaded(user, code);
@@ -249,7 +242,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void UpdateGroutingLineNewLineAddsAWaitingMouldAndEditsPositions()
         {
             SUserInfo user = Db.NewUser();
-            int goods = NewGoods(user), op1 = NewOperator(user), op2 = NewOperator(user);
+            int goods = Db.NewGoods(user), op1 = NewOperator(user), op2 = NewOperator(user);
             int m1 = NewMould(user, goods, 1), m2 = NewMould(user, goods, 3);
             string code = "L" + Db.NextId();
             int lineId = AddNewLine(user, code, Pos(PositionTable(), code + "-1", goods, m1), op1);
@@ -278,7 +271,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void UpdateGroutingLineAddMouldAddsToTheMouldQuantity()
         {
             SUserInfo user = Db.NewUser();
-            int goods = NewGoods(user);
+            int goods = Db.NewGoods(user);
             int m1 = NewMould(user, goods, 1), m2 = NewMould(user, goods, 1);
             string code = "L" + Db.NextId();
             int lineId = AddNewLine(user, code, Pos(PositionTable(), code + "-1", goods, m1));
@@ -305,7 +298,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         {
             SUserInfo user = Db.NewUser();
             string code = "L" + Db.NextId();
-            int lineId = AddNewLine(user, code, Pos(PositionTable(), code + "-1", NewGoods(user)));
+            int lineId = AddNewLine(user, code, Pos(PositionTable(), code + "-1", Db.NewGoods(user)));
 
             Assert.Equal(1, PCModuleLogicDAL.SaveGroutingLineValueFlag(lineId, 0, user));
             Assert.Equal(0, Convert.ToInt32(LineRow(user, code)["GMouldStatus"]));
@@ -322,7 +315,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void ATakenLineCodeGivesMinus50()
         {
             SUserInfo user = Db.NewUser();
-            int goods = NewGoods(user);
+            int goods = Db.NewGoods(user);
             string code = "L" + Db.NextId();
             Assert.True(PCModuleLogicDAL.GroutingLineCodeIsRepeat(code, user));
             AddNewLine(user, code, Pos(PositionTable(), code + "-1", goods));
@@ -339,7 +332,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void APositionCodeInUseGivesMinus2AndNothingIsWritten()
         {
             SUserInfo user = Db.NewUser();
-            int goods = NewGoods(user);
+            int goods = Db.NewGoods(user);
             string code = "L" + Db.NextId(), taken = code + "-1";
             int lineId = AddNewLine(user, code, Pos(PositionTable(), taken, goods));
             GroutingLineEntity line = Loaded(user, code);
@@ -364,7 +357,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void AStaleTimeStampGivesMinus500()
         {
             SUserInfo user = Db.NewUser();
-            int goods = NewGoods(user);
+            int goods = Db.NewGoods(user);
             string code = "L" + Db.NextId();
             int lineId = AddNewLine(user, code, Pos(PositionTable(), code + "-1", goods));
             GroutingLineEntity line = Loaded(user, code);
@@ -382,7 +375,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void AMouldNotInStockOrWaitingGivesMinus100WithItsBarcodeAndChangesNothing()
         {
             SUserInfo user = Db.NewUser();
-            int goods = NewGoods(user);
+            int goods = Db.NewGoods(user);
             int inUse = NewMould(user, goods, 2), free = NewMould(user, goods, 1);
             string code = "L" + Db.NextId();
             ServiceResultEntity r = PCModuleLogicDAL.AddGroutingLine_NewLine(NewLine(code), Pos(Pos(PositionTable(), code + "-1", goods, free), code + "-2", goods, inUse), OperatorTable(), user);
@@ -411,7 +404,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void GetGroutingLineFiltersByPartsAndAppliesThePurview()
         {
             SUserInfo user = Db.NewUser();
-            int goods = NewGoods(user);
+            int goods = Db.NewGoods(user);
             string code = "L" + Db.NextId();
             int a = AddNewLine(user, code + "A", Pos(PositionTable(), code + "A1", goods));
             int b = AddNewLine(user, code + "B", Pos(PositionTable(), code + "B1", goods));
@@ -430,7 +423,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void GetGroutingLineDetailByMainIdReadsOneLineOrAListWithTheLineStatus()
         {
             SUserInfo user = Db.NewUser();
-            int goods = NewGoods(user);
+            int goods = Db.NewGoods(user);
             string code = "L" + Db.NextId();
             int a = AddNewLine(user, code + "A", Pos(Pos(PositionTable(), code + "A1", goods), code + "A2", goods));
             int b = AddNewLine(user, code + "B", Pos(PositionTable(), code + "B1", goods));
@@ -455,7 +448,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
             Db.Exec("INSERT INTO TP_HR_Staff (StaffID, StaffCode, StaffName, AccountID) VALUES (" + (op + 100000) + ", 'T" + op + "', '李" + op + "', " + user.AccountID + ")");
             Db.Exec("INSERT INTO TP_MST_UserStaff (UserID, StaffID) VALUES (" + op + ", " + (op + 100000) + ")");
             string code = "L" + Db.NextId();
-            int lineId = AddNewLine(user, code, Pos(PositionTable(), code + "-1", NewGoods(user)), op);
+            int lineId = AddNewLine(user, code, Pos(PositionTable(), code + "-1", Db.NewGoods(user)), op);
 
             DataTable ops = PCModuleLogic.GetGroutingLineUserDetailByMainId(lineId).Tables[0];
 

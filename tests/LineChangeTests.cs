@@ -12,13 +12,6 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
     /// <summary>整线换模、整线变产、模位变产与换线情况记录</summary>
     public class LineChangeTests
     {
-        private static int Goods(SUserInfo u)
-        {
-            int id = Db.NextId();
-            Db.Exec("INSERT INTO TP_MST_Goods (GoodsID, GoodsCode, GoodsName, AccountID) VALUES (" + id + ", 'G" + id + "', 'Goods" + id + "', " + u.AccountID + ")");
-            return id;
-        }
-
         /// <summary>A mould of the goods in the given status; its barcode is "M" + id.</summary>
         private static int Mould(SUserInfo u, int goods, int status)
         {
@@ -111,7 +104,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void ChangeAllLineOpensWholeLineRecordsAndClosesThePreviousOne()
         {
             SUserInfo u = Db.NewUser();
-            int line = Line(u, Goods(u));
+            int line = Line(u, Db.NewGoods(u));
             DataRow[] ps = Positions(line);
             // the second position is under repair, with its repair record open
             Db.Exec("UPDATE TP_PC_GroutingLineDetail SET GMouldStatus = 2 WHERE GroutingLineDetailID = " + ps[1]["GroutingLineDetailID"]);
@@ -135,7 +128,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void ChangeAllLineEndPutsTheLineBackAndClosesTheRecords()
         {
             SUserInfo u = Db.NewUser();
-            int line = Line(u, Goods(u));
+            int line = Line(u, Db.NewGoods(u));
             PCModuleLogicDAL.ChangeAllLine(new GroutingLineEntity { GROUTINGLINEID = line }, Entities(line), null, "worn", u);
 
             PCModuleLogicDAL.ChangeAllLineEnd(new GroutingLineEntity { GROUTINGLINEID = line }, Entities(line), new DateTime(2026, 3, 2), "done", u);
@@ -149,7 +142,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void UpdateAllLineStartTakesEveryPositionOffUnderOneRecord()
         {
             SUserInfo u = Db.NewUser();
-            int line = Line(u, Goods(u));
+            int line = Line(u, Db.NewGoods(u));
             DataRow[] ps = Positions(line);
 
             int n = PCModuleLogicDAL.UpdateAllLineStartGroutingLineDetail(StartTable(line, AllStartColumns), line, (DateTime)LineRow(line)["OPTimeStamp"], u);
@@ -174,7 +167,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void UpdateAllLineEndPutsNewPositionsOnTheLine()
         {
             SUserInfo u = Db.NewUser();
-            int line = Line(u, Goods(u)), goods = Goods(u);
+            int line = Line(u, Db.NewGoods(u)), goods = Db.NewGoods(u);
             PCModuleLogicDAL.UpdateAllLineStartGroutingLineDetail(StartTable(line, AllStartColumns), line, (DateTime)LineRow(line)["OPTimeStamp"], u);
             int m1 = Mould(u, goods, 1), m2 = Mould(u, goods, 3);
 
@@ -197,7 +190,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void UpdateLineStartTakesTheChosenPositionsOff()
         {
             SUserInfo u = Db.NewUser();
-            int line = Line(u, Goods(u));
+            int line = Line(u, Db.NewGoods(u));
             DataTable dt = StartTable(line, StartColumns);
             dt.Rows.RemoveAt(1);
 
@@ -218,7 +211,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void UpdateLineEndReplacesTheTakenOffPositions()
         {
             SUserInfo u = Db.NewUser();
-            int line = Line(u, Goods(u)), goods = Goods(u);
+            int line = Line(u, Db.NewGoods(u)), goods = Db.NewGoods(u);
             PCModuleLogicDAL.UpdateLineStartGroutingLineDetail(StartTable(line, StartColumns), u);
             int m = Mould(u, goods, 1);
 
@@ -239,7 +232,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void UpdateLineMarksTheLineForAWholeLineProductChange()
         {
             SUserInfo u = Db.NewUser();
-            int line = Line(u, Goods(u));
+            int line = Line(u, Db.NewGoods(u));
 
             PCModuleLogicDAL.UpdateLine(new GroutingLineEntity { GROUTINGLINEID = line, REMARKS = "to G2" }, Entities(line), u);
 
@@ -254,7 +247,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void UpdateLineEndClonesTheLineUnderANewIdAndInvalidatesTheOld()
         {
             SUserInfo u = Db.NewUser();
-            int line = Line(u, Goods(u)), goods = Goods(u);
+            int line = Line(u, Db.NewGoods(u)), goods = Db.NewGoods(u);
             Db.Exec("INSERT INTO TP_MST_UserPurview (UserID, PurviewID, PurviewType) VALUES (" + u.UserID + ", " + line + ", 5)");
             Db.Exec("INSERT INTO TP_MST_UserPurview (UserID, PurviewID, PurviewType) VALUES (" + u.UserID + ", " + line + ", 6)");
             PCModuleLogicDAL.UpdateLine(new GroutingLineEntity { GROUTINGLINEID = line, REMARKS = "to G2" }, Entities(line), u);
@@ -281,7 +274,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void GetLineChangeListsProductChangesWithGoodsBeforeAndAfter()
         {
             SUserInfo u = Db.NewUser();
-            int g1 = Goods(u), g2 = Goods(u);
+            int g1 = Db.NewGoods(u), g2 = Db.NewGoods(u);
             int whole = Line(u, g1), one = Line(u, g1);
             PCModuleLogicDAL.UpdateAllLineStartGroutingLineDetail(StartTable(whole, AllStartColumns), whole, (DateTime)LineRow(whole)["OPTimeStamp"], u);
             PCModuleLogicDAL.UpdateAllLineEndGroutingLineDetail(EndTable(whole, AllEndColumns, g2, Mould(u, g2, 1), Mould(u, g2, 1)), null, whole, (DateTime)LineRow(whole)["OPTimeStamp"], u);
@@ -307,7 +300,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void StartingAChangeOnALineNotNormalOrStaleGivesMinus500AndWritesNothing()
         {
             SUserInfo u = Db.NewUser();
-            int stopped = Line(u, Goods(u), 0), stale = Line(u, Goods(u));
+            int stopped = Line(u, Db.NewGoods(u), 0), stale = Line(u, Db.NewGoods(u));
             DateTime old = (DateTime)LineRow(stale)["OPTimeStamp"];
             DataTable staleRows = StartTable(stale, StartColumns);
             Db.Exec("UPDATE TP_PC_GroutingLine SET Remarks = 'touched' WHERE GroutingLineID = " + stale);
@@ -328,7 +321,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         public void EndingAChangeWithAMouldNotInStockOrWaitingGivesMinus100NamingItsBarcode()
         {
             SUserInfo u = Db.NewUser();
-            int goods = Goods(u), whole = Line(u, Goods(u)), one = Line(u, Goods(u));
+            int goods = Db.NewGoods(u), whole = Line(u, Db.NewGoods(u)), one = Line(u, Db.NewGoods(u));
             PCModuleLogicDAL.UpdateAllLineStartGroutingLineDetail(StartTable(whole, AllStartColumns), whole, (DateTime)LineRow(whole)["OPTimeStamp"], u);
             PCModuleLogicDAL.UpdateLineStartGroutingLineDetail(StartTable(one, StartColumns), u);
             int ok = Mould(u, goods, 1), busy = Mould(u, goods, 2);

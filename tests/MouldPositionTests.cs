@@ -17,8 +17,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         private static int[] NewLine(SUserInfo user, int n, out int line)
         {
             line = Db.NextId();
-            int goods = Db.NextId();
-            Db.Exec("INSERT INTO TP_MST_Goods (GoodsID, GoodsCode, GoodsName) VALUES (" + goods + ", 'G" + goods + "', 'Goods" + goods + "')");
+            int goods = Db.NewGoods(user);
             Db.Exec("INSERT INTO TP_PC_GroutingLine (GroutingLineID, GroutingLineCode, MouldQuantity, GMouldStatus, AccountID) VALUES (" + line + ", 'L" + line + "', " + n + ", 1, " + user.AccountID + ")");
             int[] ids = new int[n];
             for (int i = 0; i < n; i++)

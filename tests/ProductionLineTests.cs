@@ -21,13 +21,6 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
             return dt;
         }
 
-        private static int NewGoods(SUserInfo user)
-        {
-            int id = Db.NextId();
-            Db.Exec("INSERT INTO TP_MST_Goods (GoodsID, GoodsCode, GoodsName, AccountID) VALUES (" + id + ", 'G" + id + "', 'Goods" + id + "', " + user.AccountID + ")");
-            return id;
-        }
-
         /// <summary>A procedure at nodeNo with flows to the given nodes, goods and users.</summary>
         private static ProcedureEntity Procedure(int nodeNo, int[] goods, int[] users, params int[] arriveNodes)
         {
@@ -48,7 +41,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
             return new ProductionLineEntity
             {
                 ProductionLineCode = code, ProductionLineName = "Line " + code, FlowXML = "<flow>" + code + "</flow>", Remarks = "r",
-                ProcedureList = new List<ProcedureEntity> { Procedure(1, new[] { NewGoods(user), NewGoods(user) }, new[] { user.UserID }, 2), Procedure(2, new int[0], new int[0]) }
+                ProcedureList = new List<ProcedureEntity> { Procedure(1, new[] { Db.NewGoods(user), Db.NewGoods(user) }, new[] { user.UserID }, 2), Procedure(2, new int[0], new int[0]) }
             };
         }
 
@@ -244,7 +237,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
             ProcedureEntity procedure = line.ProcedureList[0];
             procedure.ProductionLineID = line.ProductionLineID;
             procedure.OPTimeStamp = (DateTime)Detail(line).Tables["procedureTable"].Rows[0]["OPTimeStamp"];
-            int goods = NewGoods(user);
+            int goods = Db.NewGoods(user);
             procedure.ProcedureName = "glazing";
             procedure.ProcedureGoodsTable = Ids("goodsID", goods);
             procedure.ProcedureUserTable = Ids("userID", worker.UserID, user.UserID);
