@@ -285,7 +285,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
             ServiceResultEntity r = PCModuleLogicDAL.UpdateGroutingLine_AddMould(lineId, code, line.OPTIMESTAMP, rows, user);
 
             Assert.Equal(0, r.OtherStatus);
-            Assert.Equal(5, Convert.ToInt32(LineRow(user, code)["MouldQuantity"]));
+            Assert.Equal(line.MOULDQUANTITY + 2, Convert.ToDecimal(LineRow(user, code)["MouldQuantity"]));
             DataTable pos = Positions(user, lineId);
             Assert.Equal(3, pos.Rows.Count);
             Assert.Equal("edited", pos.Rows[0]["Remarks"]);

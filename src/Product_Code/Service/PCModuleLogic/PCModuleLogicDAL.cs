@@ -87,7 +87,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 strSQL.Append(" where GroutingLineID=:GroutingLineID and OPTimeStamp=:OPTimeStamp");
 
                 OracleParameter[] parameters = {            
-		       new OracleParameter(":MouldQuantity", OracleDbType.Decimal, detailList == null?0:detailList.Rows.Count, ParameterDirection.Input),         
+		       new OracleParameter(":MouldQuantity", OracleDbType.Decimal, detailList == null?0:detailList.Select("GroutingLineDetailID = 0").Length, ParameterDirection.Input),         
 		       new OracleParameter(":UpdateUserID",  OracleDbType.Int32, user.UserID , ParameterDirection.Input),         
 		       new OracleParameter(":GroutingLineID", OracleDbType.Int32, groutingLineID, ParameterDirection.Input),   
                new OracleParameter(":OPTimeStamp", OracleDbType.TimeStamp, lineTimeStamp, ParameterDirection.Input),     
