@@ -1,8 +1,10 @@
 -- 换线(变产)情况记录查询 (the line-change report). MariaDB, sql_mode=ORACLE.
 -- A product change is a TP_PC_GMouldRecord of type 5 (变产, one position) or 6 (整线变产).
 -- Goods before/after: the record's own GoodsID/ChangedGoodsID where it names them (a position's record),
--- else those of the positions tied to it by LastGMouldRecordID: taken off (GMouldStatus 4) = before,
--- put on in their place = after (a whole-line record of UpdateAllLineStart/EndGroutingLineDetail).
+-- else, for a whole-line record of UpdateAllLineStart/EndGroutingLineDetail: before = the positions it
+-- took off (LastGMouldRecordID, GMouldStatus 4); after = the positions of the line written since it ended
+-- (CreateTime from its UpdateTime on, LastGMouldRecordID not older) that it did not take off, less those
+-- put on later by a position's change (a record's ChangedDetailID) or by a later whole-line change.
 
 DELIMITER $$
 -- 查询换线情况: a null parameter does not filter; Out_Result is the result set
@@ -26,7 +28,13 @@ BEGIN
                                WHERE d.LastGMouldRecordID = r.GMouldRecordID AND d.GMouldStatus = 4)) AS GoodsCodeB,
            nvl(ga.GoodsCode, (SELECT GROUP_CONCAT(DISTINCT g.GoodsCode ORDER BY g.GoodsCode)
                                 FROM TP_PC_GroutingLineDetail d JOIN TP_MST_Goods g ON g.GoodsID = d.GoodsID
-                               WHERE d.LastGMouldRecordID = r.GMouldRecordID AND d.GMouldStatus <> 4)) AS GoodsCodeA
+                               WHERE d.GroutingLineID = r.GroutingLineID AND r.EndDate IS NOT NULL AND d.CreateTime >= r.UpdateTime
+                                 AND d.LastGMouldRecordID >= r.GMouldRecordID AND NOT (d.LastGMouldRecordID = r.GMouldRecordID AND d.GMouldStatus = 4)
+                                 AND NOT EXISTS (SELECT 1 FROM TP_PC_GMouldRecord x
+                                                  WHERE x.GroutingLineID = r.GroutingLineID AND x.GMouldRecordID > r.GMouldRecordID
+                                                    AND (x.ChangedDetailID = d.GroutingLineDetailID
+                                                         OR x.GroutingLineDetailID IS NULL AND d.CreateTime >= x.UpdateTime AND d.LastGMouldRecordID >= x.GMouldRecordID
+                                                            AND NOT (d.LastGMouldRecordID = x.GMouldRecordID AND d.GMouldStatus = 4))))) AS GoodsCodeA
       FROM TP_PC_GMouldRecord r
       JOIN TP_PC_GroutingLine gl ON gl.GroutingLineID = r.GroutingLineID
       LEFT JOIN TP_MST_Goods gb ON gb.GoodsID = r.GoodsID

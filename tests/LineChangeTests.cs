@@ -276,8 +276,12 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
             SUserInfo u = Db.NewUser();
             int g1 = Db.NewGoods(u), g2 = Db.NewGoods(u);
             int whole = Line(u, g1), one = Line(u, g1);
-            PCModuleLogicDAL.UpdateAllLineStartGroutingLineDetail(StartTable(whole, AllStartColumns), whole, (DateTime)LineRow(whole)["OPTimeStamp"], u);
-            PCModuleLogicDAL.UpdateAllLineEndGroutingLineDetail(EndTable(whole, AllEndColumns, g2, Mould(u, g2, 1), Mould(u, g2, 1)), null, whole, (DateTime)LineRow(whole)["OPTimeStamp"], u);
+            void WholeLineChange(int to)
+            {
+                PCModuleLogicDAL.UpdateAllLineStartGroutingLineDetail(StartTable(whole, AllStartColumns), whole, (DateTime)LineRow(whole)["OPTimeStamp"], u);
+                PCModuleLogicDAL.UpdateAllLineEndGroutingLineDetail(EndTable(whole, AllEndColumns, to, Mould(u, to, 1), Mould(u, to, 1)), null, whole, (DateTime)LineRow(whole)["OPTimeStamp"], u);
+            }
+            WholeLineChange(g2);
             DataTable dt = StartTable(one, StartColumns);
             dt.Rows.RemoveAt(1);
             PCModuleLogicDAL.UpdateLineStartGroutingLineDetail(dt, u);
@@ -294,6 +298,14 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
             Assert.Single(PCModuleLogic.GetLineChange(new GetLineChangeEntity { GroutingLineCode = "L" + one, GoodsCodeB = "G" + g1, GoodSCodeA = "G" + g2 }, u).Tables[0].Rows);
             Assert.Empty(PCModuleLogic.GetLineChange(new GetLineChangeEntity { GoodsCodeB = "G" + g2 }, u).Tables[0].Rows);
             Assert.Empty(PCModuleLogic.GetLineChange(new GetLineChangeEntity { BeginDate = DateTime.Today.AddDays(1) }, u).Tables[0].Rows);
+
+            // a second whole-line change takes off the positions that the first one put on: the first keeps its goods
+            int g3 = Db.NewGoods(u);
+            WholeLineChange(g3);
+            DataRow[] twice = PCModuleLogic.GetLineChange(new GetLineChangeEntity { GroutingLineCode = "L" + whole }, u).Tables[0].Select();
+            Assert.Equal(new object[] { "G" + g1, "G" + g2 }, twice.Select(r => r["GoodsCodeB"]));
+            Assert.Equal(new object[] { "G" + g2, "G" + g3 }, twice.Select(r => r["GoodsCodeA"]));
+            Assert.Equal("G" + g1, PCModuleLogic.GetLineChange(new GetLineChangeEntity { GroutingLineCode = "L" + whole, GoodSCodeA = "G" + g2 }, u).Tables[0].Rows[0]["GoodsCodeB"]);
         }
 
         [Fact]
