@@ -58,6 +58,24 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         }
 
         [Fact]
+        public void AStaffWithoutAJobAndAJobWithoutAStaffAreBothSaved()
+        {
+            SUserInfo user = Db.NewUser();
+            int s1 = NewStaff(user);
+            DataTable dt = StaffTable(s1);
+            dt.Rows.Add("", "S" + s1, null, null, s1.ToString(), "2", "1", "no job");
+            dt.Rows.Add("1", null, null, null, null, null, null, "no staff");
+            ClassesSettingEntity setting = new ClassesSettingEntity { AccountDate = new DateTime(2026, 12, 5), UserID = user.UserID, UserCode = user.UserCode };
+
+            PCModuleLogicDAL.SaveClassesSetting(setting, dt, user);
+
+            DataTable rows = Db.Query("SELECT d.* FROM TP_PC_ClassesDetail d JOIN TP_PC_ClassesSetting s ON s.ClassesSettingID = d.ClassesSettingID WHERE s.AccountID = " + user.AccountID + " ORDER BY d.Remarks");
+            Assert.Equal(new object[] { "no job", DBNull.Value, 1, "no staff", 2, DBNull.Value, "r" + s1, 2 },
+                new object[] { rows.Rows[0]["Remarks"], rows.Rows[0]["UJobsID"], Convert.ToInt32(rows.Rows[0]["UJobsNum"]),
+                    rows.Rows[1]["Remarks"], Convert.ToInt32(rows.Rows[1]["UJobsNum"]), rows.Rows[1]["StaffID"], rows.Rows[2]["Remarks"], Convert.ToInt32(rows.Rows[2]["UJobsNum"]) });
+        }
+
+        [Fact]
         public void SavingAgainUnderTheIdReplacesTheStaffRows()
         {
             SUserInfo user = Db.NewUser();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using Brisalin.LANLEVO.PRD.Basics.BaseResources;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
 using Brisalin.LANLEVO.PRD.Service.PCModuleLogic;
 using Brisalin.LANLEVO.PRD.WCF.DataModels;
@@ -326,6 +327,18 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
             Assert.Equal(-50, PCModuleLogicDAL.AddGroutingLine_New(NewLine(code), new List<GroutingLineDetailEntity> { Position(code + "-9", goods) }, Operators(), user));
             Assert.Equal(-50, PCModuleLogicDAL.AddGroutingLine_NewLine(NewLine(code), Pos(PositionTable(), code + "-9", goods), OperatorTable(), user).OtherStatus);
             Assert.Single(Lines(user, new GroutingLineEntity()).Rows);
+        }
+
+        [Fact]
+        public void ALineWithNothingBelowItIsRolledBackAndNotReportedAsSaved()
+        {
+            SUserInfo user = Db.NewUser();
+            string code = "L" + Db.NextId();
+
+            Assert.Equal(0, PCModuleLogicDAL.AddGroutingLine(NewLine(code), new List<GroutingLineDetailEntity>(), user));
+            Assert.Equal(0, PCModuleLogicDAL.AddGroutingLine_New(NewLine(code), new List<GroutingLineDetailEntity>(), Operators(), user));
+            Assert.Equal(Constant.ServiceResultStatus.Fail, PCModuleLogicDAL.AddGroutingLine_NewLine(NewLine(code), PositionTable(), OperatorTable(), user).Status);
+            Assert.Empty(Lines(user, new GroutingLineEntity { GROUTINGLINECODE = code }).Rows);
         }
 
         [Fact]

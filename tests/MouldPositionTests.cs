@@ -289,7 +289,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
             int p = NewLine(user, 1, out int line)[0];
             int m = NewMould(user, 2, p), m2 = NewMould(user, 1);
 
-            Assert.Equal(4, PCModuleLogicDAL.ChangeGMouldStartGroutingLineDetail(Batch(ChangeColumns, p), user));
+            Assert.Equal(5, PCModuleLogicDAL.ChangeGMouldStartGroutingLineDetail(Batch(ChangeColumns, p), user));
 
             DataRow pos = Pos(p), r = One(Records(p)), mould = Mould(m);
             Assert.Equal(new object[] { 3, DBNull.Value, DBNull.Value, Today, Int(r["GMouldRecordID"]) },
@@ -349,7 +349,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
             DataTable dt = Batch(ChangeColumns, p);
             dt.Rows[0]["mouldstatus"] = 1;
 
-            Assert.Equal(1, PCModuleLogicDAL.UnloadGroutingLineDetail(dt, user));
+            Assert.Equal(8, PCModuleLogicDAL.UnloadGroutingLineDetail(dt, user));
 
             foreach (int id in p)
             {

@@ -120,7 +120,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                                                   new OracleParameter(":mouldid", OracleDbType.Int32, MouldID, ParameterDirection.Input)
                                               };
 
-                        i += dbTransaction.ExecuteNonQuery(sqlRe, parRe);
+                        res += dbTransaction.ExecuteNonQuery(sqlRe, parRe);
                     }
                     int changeID = Convert.ToInt32(dbTransaction.GetSqlResultToObj("select seq_pc_mouldhistory_id.nextval from dual "));
                     string sql4 = @"INSERT INTO tp_pc_mouldchangehistory
@@ -207,14 +207,14 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     dbTransaction.Rollback();
                     dbTransaction.Disconnect();
                 }
-                else
+                else if (dtGroutingLineDetail.Rows.Count > 0)
                 {
                     sql = "update TP_PC_GroutingLine set MouldQuantity = MouldQuantity - :MouldQuantity where GroutingLineID=:GroutingLineID";
                     pams = new OracleParameter[]{
                         new OracleParameter(":MouldQuantity",OracleDbType.Int32, dtGroutingLineDetail.Rows.Count,ParameterDirection.Input),
                         new OracleParameter(":GroutingLineID",OracleDbType.Int32, dtGroutingLineDetail.Rows[0]["GroutingLineID"],ParameterDirection.Input)
                     };
-                    res = dbTransaction.ExecuteNonQuery(sql, pams);
+                    res += dbTransaction.ExecuteNonQuery(sql, pams);
 
                     dbTransaction.Commit();
                     dbTransaction.Disconnect();

@@ -288,7 +288,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                         param = new OracleParameter[]{
                           new OracleParameter(":mouldid",OracleDbType.Int32,mouldID ,ParameterDirection.Input)
                         };
-                        idetailRow += dbTran.ExecuteNonQuery(strbSql.ToString(), param);
+                        iRow += dbTran.ExecuteNonQuery(strbSql.ToString(), param);
                     }
 
                     // 塑胶身模台账-更改记录

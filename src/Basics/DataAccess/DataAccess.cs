@@ -156,17 +156,24 @@ namespace Brisalin.LANLEVO.PRD.Basics.DataAccess
 
         public DataSet ExecStoredProcedure(string procedureName, OracleParameter[] parameters)
         {
-            OracleCommand cmd = CreateCommand(procedureName, parameters);
-            cmd.CommandType = CommandType.StoredProcedure;
-            DataSet ds = new DataSet();
-            new OracleDataAdapter(cmd).Fill(ds);
-            return ds;
+            using (OracleCommand cmd = CreateCommand(procedureName, parameters))
+            using (OracleDataAdapter adapter = new OracleDataAdapter(cmd))
+            {
+                cmd.CommandType = CommandType.StoredProcedure;
+                DataSet ds = new DataSet();
+                adapter.Fill(ds);
+                return ds;
+            }
         }
 
         public DataSet GetSqlResultToDs(string sql, params OracleParameter[] parameters)
         {
             DataSet ds = new DataSet();
-            new OracleDataAdapter(CreateCommand(sql, parameters)).Fill(ds);
+            using (OracleCommand cmd = CreateCommand(sql, parameters))
+            using (OracleDataAdapter adapter = new OracleDataAdapter(cmd))
+            {
+                adapter.Fill(ds);
+            }
             if (ds.Tables.Count == 0) ds.Tables.Add(new DataTable());
             return ds;
         }
@@ -174,13 +181,20 @@ namespace Brisalin.LANLEVO.PRD.Basics.DataAccess
         public DataTable GetSqlResultToDt(string sql, params OracleParameter[] parameters)
         {
             DataTable dt = new DataTable();
-            new OracleDataAdapter(CreateCommand(sql, parameters)).Fill(dt);
+            using (OracleCommand cmd = CreateCommand(sql, parameters))
+            using (OracleDataAdapter adapter = new OracleDataAdapter(cmd))
+            {
+                adapter.Fill(dt);
+            }
             return dt;
         }
 
         public object GetSqlResultToObj(string sql, params OracleParameter[] parameters)
         {
-            return CreateCommand(sql, parameters).ExecuteScalar();
+            using (OracleCommand cmd = CreateCommand(sql, parameters))
+            {
+                return cmd.ExecuteScalar();
+            }
         }
 
         public string GetSqlResultToStr(string sql, params OracleParameter[] parameters)
@@ -191,7 +205,10 @@ namespace Brisalin.LANLEVO.PRD.Basics.DataAccess
 
         public int ExecuteNonQuery(string sql, params OracleParameter[] parameters)
         {
-            return CreateCommand(sql, parameters).ExecuteNonQuery();
+            using (OracleCommand cmd = CreateCommand(sql, parameters))
+            {
+                return cmd.ExecuteNonQuery();
+            }
         }
     }
     #endregion

@@ -194,6 +194,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 {
                     dbTransaction.Rollback();
                     dbTransaction.Disconnect();
+                    result = 0;
                 }
                 else
                 {

@@ -75,20 +75,20 @@ VALUES (:settingID,:AccountDate,:userid,:usercode,:ujobsid,:staffid,:sjobsid,:st
 					int jobsCount = 1;
 
 					//统计表中同一工种的行数
-					if (dtClassesSetting.Select("ujobsid=" + dr["UJobsId"]).Length != 0)
+					if (dr["UJobsId"].ToString() != "" && dtClassesSetting.Select("ujobsid='" + dr["UJobsId"] + "'").Length != 0)
 					{
-						jobsCount = dtClassesSetting.Select("ujobsid=" + dr["UJobsId"]).Length; 
+						jobsCount = dtClassesSetting.Select("ujobsid='" + dr["UJobsId"] + "'").Length; 
 					}
 					
 					OracleParameter[] _parameters = 
 					{
 						new OracleParameter(":settingID",OracleDbType.Int32,classesSettingID,ParameterDirection.Input),
-						new OracleParameter(":userid",OracleDbType.Int32,dr["userid"].ToString(),ParameterDirection.Input),
+						new OracleParameter(":userid",OracleDbType.Int32,dr["userid"],ParameterDirection.Input),
 						new OracleParameter(":usercode",OracleDbType.Varchar2,dr["usercode"].ToString(),ParameterDirection.Input),
-						new OracleParameter(":ujobsid",OracleDbType.Int32,dr["UJobsId"].ToString(),ParameterDirection.Input),
-						new OracleParameter(":staffid",OracleDbType.Int32,dr["staffid"].ToString(),ParameterDirection.Input),
-						new OracleParameter(":sjobsid",OracleDbType.Int32,dr["Jobs"].ToString(),ParameterDirection.Input),
-						new OracleParameter(":staffstatus",OracleDbType.Int32,dr["staffstatus"].ToString(),ParameterDirection.Input),
+						new OracleParameter(":ujobsid",OracleDbType.Int32,dr["UJobsId"],ParameterDirection.Input),
+						new OracleParameter(":staffid",OracleDbType.Int32,dr["staffid"],ParameterDirection.Input),
+						new OracleParameter(":sjobsid",OracleDbType.Int32,dr["Jobs"],ParameterDirection.Input),
+						new OracleParameter(":staffstatus",OracleDbType.Int32,dr["staffstatus"],ParameterDirection.Input),
 						new OracleParameter(":remarks",OracleDbType.Varchar2,dr["remarks"].ToString(),ParameterDirection.Input),
 						new OracleParameter(":AccountDate",OracleDbType.Date,setEntity.AccountDate,ParameterDirection.Input),
 						new OracleParameter(":accountid",OracleDbType.Int32,sUserInfo.AccountID,ParameterDirection.Input),

@@ -132,7 +132,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                             mouldid,
                             ParameterDirection.Input)
                         };
-                        count += transaction.ExecuteNonQuery(sql, parameters);
+                        result += transaction.ExecuteNonQuery(sql, parameters);
                         #endregion
                     }
 

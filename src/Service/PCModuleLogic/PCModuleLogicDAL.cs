@@ -341,12 +341,15 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
           from TP_PC_GROUTINGLINEDETAIL ld
          where ld.groutinglineid = l.groutinglineid
            and ld.valueflag = '1')" + " where l.groutinglineid = :GroutingLineID";
-                parm = new OracleParameter[]
+                if (dtGroutingLineDetail.Rows.Count > 0)
+                {
+                    parm = new OracleParameter[]
                                                 {
                                                 new OracleParameter(":GroutingLineID",OracleDbType.Int32,dtGroutingLineDetail.Rows[0]["GroutingLineID"],ParameterDirection.Input)
                                                 };
 
-                dBTransaction.ExecuteNonQuery(sqlBeginUsedDate, parm);
+                    dBTransaction.ExecuteNonQuery(sqlBeginUsedDate, parm);
+                }
 
                 if (allUpdorDel == true)
                 {

@@ -50,6 +50,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 sbContent.Append("Remarks=:Remarks,");
                 sbContent.Append("AccountID=:AccountID,");
                 sbContent.Append("ValueFlag=:ValueFlag2,");
+                sbContent.Append("EndUsedDate=:EndUsedDate,");
                 sbContent.Append("UpdateTime=:UpdateTime,");
                 sbContent.Append("UpdateUserID=:UpdateUserID,");
                 sbContent.Append("UserCount=:UserCount");
@@ -117,6 +118,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                                         new OracleParameter(":Remarks",OracleDbType.NVarchar2,groutingLineEntity.REMARKS,ParameterDirection.Input),
                                         new OracleParameter(":AccountID",OracleDbType.Int32,groutingLineEntity.ACCOUNTID,ParameterDirection.Input),
                                         new OracleParameter(":ValueFlag2",OracleDbType.Char,groutingLineEntity.ValueFlag2,ParameterDirection.Input),
+                                        new OracleParameter(":EndUsedDate",OracleDbType.Date,groutingLineEntity.ENDUSEDDATE,ParameterDirection.Input),
                                         new OracleParameter(":HighPressureFlag",OracleDbType.Char,groutingLineEntity.HIGHPRESSUREFLAG,ParameterDirection.Input),
                                         new OracleParameter(":UpdateTime",OracleDbType.Date,DateTime.Now,ParameterDirection.Input),
                                         new OracleParameter(":UpdateUserID",OracleDbType.Int32,user.UserID,ParameterDirection.Input),

@@ -107,7 +107,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                         var para = new[] {
                             new OracleParameter(":mouldid",OracleDbType.Int32,MouldID, ParameterDirection.Input),
                         };
-                        idb.ExecuteNonQuery(sqlText, para);
+                        iResult += idb.ExecuteNonQuery(sqlText, para);
                     }
                     var changeID = Convert.ToInt32(idb.GetSqlResultToObj("select seq_pc_mouldhistory_id.nextval from dual ", null));
                     {

@@ -276,7 +276,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                                                       new OracleParameter(":AccountId",OracleDbType.Int32,user.AccountID,ParameterDirection.Input)
                                                 };
                 DataSet ds = oracleTrConn.GetSqlResultToDs(sbSql.ToString(), paramsKey);
-                nId = Convert.ToInt32(ds.Tables[0].Rows[0][0]);
+                if (ds.Tables[0].Rows.Count > 0) nId = Convert.ToInt32(ds.Tables[0].Rows[0][0]);
                 sbSql.Clear();
                 sbSql.Append("update TP_PC_GMouldRecord");
                 sbSql.Append(" set ENDDATE = :ENDDATE");

@@ -273,6 +273,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 {
                     trans.Rollback();
                     trans.Disconnect();
+                    serviceResultEntity.Status = ServiceResultStatus.failure;
                 }
                 else
                 {

@@ -492,6 +492,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 {
                     dbClass.Rollback();
                     dbClass.Disconnect();
+                    result = 0;
                 }
                 else
                 {
