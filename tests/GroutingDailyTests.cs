@@ -155,7 +155,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
 
             ServiceResultEntity res = r.Set(ids, userCode, goodsId);
 
-            Assert.Equal(ServiceResultStatus.Failed, res.Status);
+            Assert.Equal(ServiceResultStatus.Fail, res.Status);
             Assert.Equal(otherStatus, res.OtherStatus);
             Assert.Contains(message, res.Message);
             foreach (DataRow line in r.Lines().Rows)
@@ -187,7 +187,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
 
             ServiceResultEntity res = PCModuleLogicDAL.SetFPM2105CancelBarCodeData(r.User, r.BarCodes[0] + "," + r.BarCodes[2] + "," + r.BarCodes[1]);
 
-            Assert.Equal(ServiceResultStatus.Failed, res.Status);
+            Assert.Equal(ServiceResultStatus.Fail, res.Status);
             Assert.Equal("条码[" + r.BarCodes[2] + "]已经交坯，不能取消绑定", res.Message);
             DataTable lines = r.Lines();
             for (int i = 0; i < 3; i++)

@@ -34,7 +34,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 //检查成型机编码是否重复
                 if (!GroutingLineCodeIsRepeat(groutingLineEntity.GROUTINGLINECODE, user.AccountID))
                 {
-                    serviceResultEntity.Status = ServiceResultStatus.failure;
+                    serviceResultEntity.Status = ServiceResultStatus.Fail;
                     serviceResultEntity.OtherStatus = -50;
                     return serviceResultEntity;
                 }
@@ -62,7 +62,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                         {
                             mouldID.Add(dr["mouldbarcode"].ToString());
                         }
-                        serviceResultEntity.Status = ServiceResultStatus.failure;
+                        serviceResultEntity.Status = ServiceResultStatus.Fail;
                         serviceResultEntity.OtherStatus = -100;
                         serviceResultEntity.Message = string.Format("以下模具的状态不是【在库】或【待产】，不能添加到成型线。{0}{1}",
                             Environment.NewLine, string.Join(",", mouldID));
@@ -121,7 +121,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                         //如果发生错误
                         trans.Rollback();
                         trans.Disconnect();
-                        serviceResultEntity.Status = ServiceResultStatus.failure;
+                        serviceResultEntity.Status = ServiceResultStatus.Fail;
                         serviceResultEntity.OtherStatus = -2;
                         return serviceResultEntity;
                     }
@@ -273,7 +273,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 {
                     trans.Rollback();
                     trans.Disconnect();
-                    serviceResultEntity.Status = ServiceResultStatus.failure;
+                    serviceResultEntity.Status = ServiceResultStatus.Fail;
                 }
                 else
                 {

@@ -272,7 +272,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 
                 if (result != "0")
                 {
-                    serviceResultEntity.Status = ServiceResultStatus.Failed;
+                    serviceResultEntity.Status = ServiceResultStatus.Fail;
                     switch (result)
                     {
                         case "1.0":
@@ -337,7 +337,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                         strDelFlag = dbTransaction.GetSqlResultToStr(sql, paras);
                         if (strDelFlag == "1")
                         {
-                            serviceResultEntity.Status = ServiceResultStatus.Failed;
+                            serviceResultEntity.Status = ServiceResultStatus.Fail;
                             serviceResultEntity.Message = "条码[" + codes[i] + "]已经交坯，不能取消绑定";
                             flag = true;
                             break;

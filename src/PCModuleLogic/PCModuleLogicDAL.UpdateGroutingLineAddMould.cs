@@ -69,7 +69,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                             }
                             trans.Rollback();
                             trans.Disconnect();
-                            resultEntity.Status = ServiceResultStatus.Failure;
+                            resultEntity.Status = ServiceResultStatus.Fail;
                             resultEntity.OtherStatus = -100;
                             resultEntity.Message = "以下模具的状态不是【在库】或【待产】，不能添加到成型线。" + Environment.NewLine + string.Join(",", idlist);
                             return resultEntity;
@@ -97,7 +97,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 {
                     trans.Rollback();
                     trans.Disconnect();
-                    resultEntity.Status = ServiceResultStatus.Failure;
+                    resultEntity.Status = ServiceResultStatus.Fail;
                     resultEntity.OtherStatus = -500;        //数据已更换，刷新班次
                     return resultEntity;
                 }
@@ -141,7 +141,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                             {
                                 trans.Rollback();
                                 trans.Disconnect();
-                                resultEntity.Status = ServiceResultStatus.Failure;
+                                resultEntity.Status = ServiceResultStatus.Fail;
                                 resultEntity.OtherStatus = -2;
                                 resultEntity.Message = "成型模具号【" + row["GROUTINGMOULDCODE"] + "】已存在，请确认。";
                                 return resultEntity;

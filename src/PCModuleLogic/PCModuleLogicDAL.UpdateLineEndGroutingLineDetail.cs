@@ -66,7 +66,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                         {
                             mouldBarcodes.Add(item["mouldbarcode"].ToString());
                         }
-                        _sre.Status = ServiceResultStatus.FAILURE;
+                        _sre.Status = ServiceResultStatus.Fail;
                         _sre.OtherStatus = -100;
                         _sre.Message = "以下模具的状态不是【在库】或【待产】，不能添加到成型线。" + Environment.NewLine + string.Join(",", mouldBarcodes);
 
@@ -92,7 +92,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     {
                         its.Rollback();
                         its.Disconnect();
-                        _sre.Status = ServiceResultStatus.FAILURE;
+                        _sre.Status = ServiceResultStatus.Fail;
                         _sre.OtherStatus = -500;
                         return _sre;
 
@@ -334,7 +334,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 if (optimeflag)
                 {
 
-                    _sre.Status = ServiceResultStatus.FAILURE;
+                    _sre.Status = ServiceResultStatus.Fail;
                     _sre.OtherStatus = -500;
                     its.Rollback();
                     its.Disconnect();

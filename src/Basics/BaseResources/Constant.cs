@@ -13,10 +13,6 @@ namespace Brisalin.LANLEVO.PRD.Basics.BaseResources
         {
             Success = 0,
             Fail = -1,
-            Failed = Fail,
-            Failure = Fail,
-            FAILURE = Fail,
-            failure = Fail,
             Logical = -2,
             EXCEPTION_NO_DATA = -3
         }
