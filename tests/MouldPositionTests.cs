@@ -180,7 +180,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
             PCModuleLogicDAL.RepAirDetail(d, Record(d, 1, new DateTime(2026, 3, 1)), user);
             d = Entity(p, 3);
 
-            Assert.Equal(1, PCModuleLogicDAL.ChangeDetail(d, Record(d, (int)Constant.GMouldRecordType.TYPE2, new DateTime(2026, 3, 5)), user));
+            Assert.Equal(1, PCModuleLogicDAL.ChangeDetail(d, Record(d, (int)Constant.GMouldRecordType.MouldChange, new DateTime(2026, 3, 5)), user));
 
             Assert.Equal(3, Int(Pos(p)["GMouldStatus"]));
             DataTable records = Records(p);
@@ -212,7 +212,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
             PCModuleLogicDAL.StopDetail(d, Record(d, 0, new DateTime(2026, 3, 1)), user);
             d = Entity(p, 1);
             GMouldHistoryEntity history = History(d, new DateTime(2026, 4, 1));
-            GMouldRecordEntity record = Record(d, (int)Constant.GMouldRecordType.TYPE2, new DateTime(2026, 4, 1));
+            GMouldRecordEntity record = Record(d, (int)Constant.GMouldRecordType.MouldChange, new DateTime(2026, 4, 1));
             d.MOULDCODE = "NEW" + p;
             d.GROUTINGCOUNT = 0;
             d.BEGINUSEDDATE = new DateTime(2026, 4, 1);

@@ -61,7 +61,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 }
                 #endregion
 
-                if (recordEntity.RESUMETYPE == Convert.ToInt32(Constant.GMouldRecordType.TYPE2))
+                if (recordEntity.RESUMETYPE == Convert.ToInt32(Constant.GMouldRecordType.MouldChange))
                 {
                     #region 修改模具履历表使用结束日期
                     int iGMouldRecordID = 0;
@@ -217,7 +217,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 }
                 #endregion
 
-                if (recordEntity.RESUMETYPE == Convert.ToInt32(Constant.GMouldRecordType.TYPE2))
+                if (recordEntity.RESUMETYPE == Convert.ToInt32(Constant.GMouldRecordType.MouldChange))
                 {
                     #region 修改模具履历表使用结束日期
                     int iGMouldRecordID = 0;

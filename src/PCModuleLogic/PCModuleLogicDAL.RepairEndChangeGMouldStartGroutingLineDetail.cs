@@ -4,6 +4,7 @@ using System.Data;
 
 using Oracle.DataAccess.Client;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
+using Brisalin.LANLEVO.PRD.Basics.BaseResources;
 
 namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 {
@@ -243,7 +244,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     strbSql.Append(":CreateUserID,sysdate,:UpdateUserID");
                     strbSql.Append(" from TP_PC_GroutingLineDetail where GroutingLineDetailID=:GroutingLineDetailID ");
                     param = new OracleParameter[]{  
-                      new OracleParameter(":GMouldRecordType",OracleDbType.Int32,3 ,ParameterDirection.Input),
+                      new OracleParameter(":GMouldRecordType",OracleDbType.Int32,Constant.GMouldRecordType.MouldChange,ParameterDirection.Input),
                       new OracleParameter(":GroutingLineDetailID",OracleDbType.Int32,dtGroutingLineDetail.Rows[i]["GroutingLineDetailID"] ,ParameterDirection.Input),
                        new OracleParameter(":Remarks",OracleDbType.NVarchar2,dtGroutingLineDetail.Rows[i]["RecordRemarks"] ,ParameterDirection.Input),
                         new OracleParameter(":AccountID",OracleDbType.Int32,user.AccountID ,ParameterDirection.Input),

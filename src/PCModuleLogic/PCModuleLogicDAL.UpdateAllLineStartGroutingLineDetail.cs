@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Text;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
+using Brisalin.LANLEVO.PRD.Basics.BaseResources;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
 using Oracle.DataAccess.Client;
 
@@ -58,7 +59,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 oSql.Append(":CreateUserID,sysdate,:UpdateUserID)");
 
                 odPara = new[] {
-                                   new OracleParameter(":GMouldRecordType", OracleDbType.Int32, 6, ParameterDirection.Input),
+                                   new OracleParameter(":GMouldRecordType", OracleDbType.Int32, Constant.GMouldRecordType.LineProductChange, ParameterDirection.Input),
                                    new OracleParameter(":GroutingLineID", OracleDbType.Int32, groutingLineID, ParameterDirection.Input),
                                    new OracleParameter(":Remarks", OracleDbType.NVarchar2,dtGroutingLineDetail.Rows.Count>0?dtGroutingLineDetail.Rows[0]["RecordRemarks"].ToString():"[整线变产]", ParameterDirection.Input),
                                    new OracleParameter(":AccountID", OracleDbType.Int32, user.AccountID, ParameterDirection.Input),

@@ -85,7 +85,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     new OracleParameter(":GroutingMouldCode", OracleDbType.NVarchar2,item.GROUTINGMOULDCODE , ParameterDirection.Input),
                     new OracleParameter(":MouldCode", OracleDbType.NVarchar2,item.MOULDCODE , ParameterDirection.Input),
                     new OracleParameter(":GroutingCount", OracleDbType.Decimal,item.GROUTINGCOUNT , ParameterDirection.Input),
-                     new OracleParameter(":GMouldRecordType", OracleDbType.Int32,Constant.GMouldRecordType.Stock , ParameterDirection.Input),
+                     new OracleParameter(":GMouldRecordType", OracleDbType.Int32,Constant.GMouldRecordType.LineProductChange , ParameterDirection.Input),
                     new OracleParameter(":BeginDate", OracleDbType.Date,accountDate , ParameterDirection.Input),
                      new OracleParameter(":Rreason", OracleDbType.NVarchar2,groutingLineEntity.REMARKS, ParameterDirection.Input),
                      new OracleParameter(":Remarks", OracleDbType.NVarchar2,groutingLineEntity.REMARKS, ParameterDirection.Input),

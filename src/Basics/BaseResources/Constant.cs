@@ -33,9 +33,9 @@ namespace Brisalin.LANLEVO.PRD.Basics.BaseResources
         public enum GMouldRecordType
         {
             /// <summary>换模</summary>
-            TYPE2 = 3,
+            MouldChange = 3,
             /// <summary>整线变产</summary>
-            Stock = 6
+            LineProductChange = 6
         }
         #endregion
     }
