@@ -106,7 +106,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                         dBTransaction.Rollback();
                         dBTransaction.Disconnect();
                         returnResult.Status = Constant.ServiceResultStatus.Fail;
-                        returnResult.OtherStatus = -500;
+                        returnResult.OtherStatus = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                         return returnResult;
                     }
                 }
@@ -354,7 +354,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 if (allUpdorDel == true)
                 {
                     returnResult.Status = Constant.ServiceResultStatus.Fail;
-                    returnResult.OtherStatus = -500;
+                    returnResult.OtherStatus = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     dBTransaction.Rollback();
                     dBTransaction.Disconnect();
                 }

@@ -4,6 +4,7 @@ using System.Text;
 using System.Collections.Generic;
 
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
+using Brisalin.LANLEVO.PRD.Basics.BaseResources;
 
 using Brisalin.LANLEVO.PRD.Service.DataModels;
 
@@ -288,7 +289,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 {
                     dbTransaction.Rollback();
                     dbTransaction.Disconnect();
-                    return-500;
+                    return (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                 }
 
                 int result2 = 0;

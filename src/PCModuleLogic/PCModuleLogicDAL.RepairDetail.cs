@@ -5,6 +5,7 @@ using System.Transactions;
 using System.Data;
 using Oracle.DataAccess.Client;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
+using Brisalin.LANLEVO.PRD.Basics.BaseResources;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
 using Brisalin.LANLEVO.PRD.Service.CommonModuleLogic;
 using Brisalin.LANLEVO.PRD.WCF.DataModels;
@@ -64,7 +65,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 {
                     ibt.Rollback();
                     ibt.Disconnect();
-                    return -500;
+                    return (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                 }
                 int result1 = 0;
                 sql.Clear();
@@ -188,7 +189,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 {
                     ibt.Rollback();
                     ibt.Disconnect();
-                    return -500;
+                    return (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                 }
                 sql.Clear();
                 sql.Append("update TP_PC_GMouldRecord");

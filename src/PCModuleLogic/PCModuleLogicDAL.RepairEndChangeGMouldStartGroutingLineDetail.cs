@@ -38,7 +38,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     {
                         dbTran.Rollback();
                         dbTran.Disconnect();
-                        return iRow = -500;
+                        return iRow = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     }
                 }
 
@@ -156,7 +156,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 
                 if (isError)
                 {
-                    iRow = -500;
+                    iRow = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     dbTran.Rollback();
                     dbTran.Disconnect();
                 }
@@ -213,7 +213,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     {
                         dbTran.Rollback();
                         dbTran.Disconnect();
-                        return iRow = -500;
+                        return iRow = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     }
                 }
 
@@ -373,7 +373,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 
                 if (isError)
                 {
-                    iRow = -500;
+                    iRow = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     dbTran.Rollback();
                     dbTran.Disconnect();
                 }

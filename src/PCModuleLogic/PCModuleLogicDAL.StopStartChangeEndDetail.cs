@@ -1,5 +1,6 @@
 using System;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
+using Brisalin.LANLEVO.PRD.Basics.BaseResources;
 using Brisalin.LANLEVO.PRD.WCF.DataModels;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
 using Oracle.DataAccess.Client;
@@ -65,7 +66,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 {
                     dbTransactionClass.Rollback();
                     dbTransactionClass.Disconnect();
-                    return -500;
+                    return (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                 }
 
                 //修改上一条纪录
@@ -169,7 +170,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 {
                     dbTransactionClass.Rollback();
                     dbTransactionClass.Disconnect();
-                    return -500;
+                    return (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                 }
 
                 #region 录入历史记录
@@ -300,7 +301,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 {
                     dbTransactionClass.Rollback();
                     dbTransactionClass.Disconnect();
-                    return -500;
+                    return (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                 }
 
                 #region 录入开停纪录

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Data;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
+using Brisalin.LANLEVO.PRD.Basics.BaseResources;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
 using Oracle.DataAccess.Client;
 namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
@@ -41,7 +42,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     {
                         cnn.Rollback();
                         cnn.Disconnect();
-                        return result = -500;
+                        return result = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     }
                 }
                 for (int i = 0; i < dtGroutingLineDetail.Rows.Count; i++)
@@ -96,7 +97,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 }
                 if (isSign)
                 {
-                    result = -500;
+                    result = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     cnn.Rollback();
                     cnn.Disconnect();
                     return result;
@@ -156,7 +157,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     {
                         cnn.Rollback();
                         cnn.Disconnect();
-                        return result = -500;
+                        return result = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     }
                 }
                 for (int i = 0; i < dtGroutingLineDetail.Rows.Count; i++)
@@ -202,7 +203,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 }
                 if (isSign)
                 {
-                    result = -500;
+                    result = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     cnn.Rollback();
                     cnn.Disconnect();
                     return result;
@@ -264,7 +265,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     {
                         cnn.Rollback();
                         cnn.Disconnect();
-                        return result = -500;
+                        return result = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     }
                 }                
                 List<int> mouldList = new List<int>();
@@ -392,7 +393,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 }
                 if (isSign)
                 {
-                    result = -500;
+                    result = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     cnn.Rollback();
                     cnn.Disconnect();
                     return result;

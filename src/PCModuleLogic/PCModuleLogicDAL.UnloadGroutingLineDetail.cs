@@ -3,6 +3,7 @@ using System.Data;
 using System.Collections.Generic;
 using Oracle.DataAccess.Client;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
+using Brisalin.LANLEVO.PRD.Basics.BaseResources;
 using System.Text;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
 
@@ -41,7 +42,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     {
                         dbTransaction.Rollback();
                         dbTransaction.Disconnect();
-                        return res = -500;
+                        return res = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     }
                 }
                 List<int> ls = new List<int>();
@@ -203,7 +204,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 }
                 if (rollback)
                 {
-                    res = -500;
+                    res = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     dbTransaction.Rollback();
                     dbTransaction.Disconnect();
                 }

@@ -99,7 +99,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 
                     result.Status = ServiceResultStatus.Logical;
                     //直接返回错误码为-500的状态
-                    result.OtherStatus = -500;
+                    result.OtherStatus = (int)ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     return result;
                 }
 
@@ -365,7 +365,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 {
                     result.Status = ServiceResultStatus.Logical;
                     //直接返回错误码-500标志，指示错误为更新0条数据
-                    result.OtherStatus = -500;
+                    result.OtherStatus = (int)ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     trans.Rollback();
                     trans.Disconnect();
                 }

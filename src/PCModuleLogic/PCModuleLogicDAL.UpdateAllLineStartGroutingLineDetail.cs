@@ -35,7 +35,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                               };
                 if (idb.ExecuteNonQuery(oSql.ToString(), odPara) == 0)
                 {
-                    idb.Rollback(); idb.Disconnect(); return (iResult = -500);
+                    idb.Rollback(); idb.Disconnect(); return (iResult = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR);
                 }
                 oSql.Clear();
                 //取出最新GMouldRecord ID               
@@ -189,7 +189,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 }
                 if (dataChanged)
                 {
-                    iResult = -500;
+                    iResult = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     idb.Rollback(); idb.Disconnect();
                 }
                 else

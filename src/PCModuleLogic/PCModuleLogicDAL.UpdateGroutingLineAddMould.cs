@@ -98,7 +98,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     trans.Rollback();
                     trans.Disconnect();
                     resultEntity.Status = ServiceResultStatus.Fail;
-                    resultEntity.OtherStatus = -500;        //数据已更换，刷新班次
+                    resultEntity.OtherStatus = (int)ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;        //数据已更换，刷新班次
                     return resultEntity;
                 }
 

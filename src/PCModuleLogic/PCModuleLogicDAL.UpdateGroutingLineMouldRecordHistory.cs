@@ -83,7 +83,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 {
                     oracleTrConn.Rollback();
                     oracleTrConn.Disconnect();
-                    return -500;
+                    return (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                 }
                 #endregion
                 #region 2.修改产线子表 TP_PC_GroutingLineDetail

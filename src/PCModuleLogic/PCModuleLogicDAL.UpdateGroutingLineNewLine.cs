@@ -134,7 +134,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     dBTransactionMes.Disconnect();
 
                     result.Status = Constant.ServiceResultStatus.Fail;
-                    result.OtherStatus = -500;
+                    result.OtherStatus = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     return result;
                 }
 

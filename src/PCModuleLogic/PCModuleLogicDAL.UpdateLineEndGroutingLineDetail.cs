@@ -93,7 +93,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                         its.Rollback();
                         its.Disconnect();
                         _sre.Status = ServiceResultStatus.Fail;
-                        _sre.OtherStatus = -500;
+                        _sre.OtherStatus = (int)ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                         return _sre;
 
 
@@ -335,7 +335,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 {
 
                     _sre.Status = ServiceResultStatus.Fail;
-                    _sre.OtherStatus = -500;
+                    _sre.OtherStatus = (int)ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     its.Rollback();
                     its.Disconnect();
                 }

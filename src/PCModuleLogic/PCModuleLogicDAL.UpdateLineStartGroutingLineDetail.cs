@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
+using Brisalin.LANLEVO.PRD.Basics.BaseResources;
 using System.Data;
 using Oracle.DataAccess.Client;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
@@ -43,7 +44,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     {
                         transaction.Rollback();
                         transaction.Disconnect();
-                        result = -500;
+                        result = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                         return result;
                     }
                 }
@@ -294,7 +295,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 }
                 if (isSave)
                 {
-                    result = -500;
+                    result = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     transaction.Rollback();
                     transaction.Disconnect();
                 }
