@@ -166,8 +166,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 					new OracleParameter(":OPTimeStamp",OracleDbType.TimeStamp,productionLine.OPTimeStamp,ParameterDirection.Input)
 												};
 
-                    DataSet aController = dbTransaction.GetSqlResultToDs(sqlStr, opParams);
-                    if (aController != null && aController.Tables[0].Rows.Count == 0)
+                    DataSet dsTimeStamp = dbTransaction.GetSqlResultToDs(sqlStr, opParams);
+                    if (dsTimeStamp != null && dsTimeStamp.Tables[0].Rows.Count == 0)
                     {
                         dbTransaction.Commit();
                         dbTransaction.Disconnect();
@@ -183,8 +183,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                                            new OracleParameter(":productionLineID",productionLine.ProductionLineID)
 										};
 
-                    string aWorkingProcedureIDStr = dbTransaction.GetSqlResultToStr(sqlStr, dbParams);
-                    if (!string.IsNullOrEmpty(aWorkingProcedureIDStr))
+                    string existingLineID = dbTransaction.GetSqlResultToStr(sqlStr, dbParams);
+                    if (!string.IsNullOrEmpty(existingLineID))
                     {
                         return -3;
                     }
