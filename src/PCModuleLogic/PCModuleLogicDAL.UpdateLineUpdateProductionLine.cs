@@ -16,7 +16,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
     {
 
         /// <summary>
-        /// 修改灌浆模坏批量出库
+        /// 整线变产：成型线及其模具置为变产状态并记录
         /// </summary>
         /// <param name="groutingLineEntity"></param>
         /// <param name="detailList"></param>
@@ -346,7 +346,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         }
 
         /// <summary>
-        /// 修改 灌浆配制组
+        /// 修改生产线
         /// </summary>
         /// <param name="productionLine"></param>
         /// <param name="sUserInfo"></param>
