@@ -191,16 +191,16 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         #region 配置界面'删除工序前的判断'
         public static bool GetAllowDelete(int procedureID)
         {
-            var IDBConnection = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
             try
             {
-                IDBConnection.Open();
+                conn.Open();
                 string strSql = @" select 1 from TP_PM_InProduction where FlowProcedureID=:procedureID";
                 Oracle.DataAccess.Client.OracleParameter[] parameters = { 
                    new Oracle.DataAccess.Client.OracleParameter(":procedureID", Oracle.DataAccess.Client.OracleDbType.Int32, procedureID,ParameterDirection.Input)
                    };
 
-                DataSet ds = IDBConnection.GetSqlResultToDs(strSql, parameters);
+                DataSet ds = conn.GetSqlResultToDs(strSql, parameters);
                 if (ds != null && ds.Tables[0].Rows.Count > 0)
                 {
                     return true;
@@ -213,9 +213,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
             }
             finally
             {
-                if (IDBConnection.ConnState == ConnectionState.Open)
+                if (conn.ConnState == ConnectionState.Open)
                 {
-                    IDBConnection.Close();
+                    conn.Close();
                 }
             }
         }
@@ -225,10 +225,10 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         #region 灌浆日清单
         public static ServiceResultEntity GetFPM2105Data(GroutingDailyEntity se, SUserInfo user)
         {
-            var IDBConnection = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
             try
             {
-                IDBConnection.Open();
+                conn.Open();
 
                 List<Oracle.DataAccess.Client.OracleParameter> list = new List<Oracle.DataAccess.Client.OracleParameter>();
                 StringBuilder sbSql = new StringBuilder(GetFPM2105SQL());
@@ -253,7 +253,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     }
                 }
                 sbSql.Append(" ORDER BY GDD.GroutingDate, GDD.GroutingLineCode, GDD.GroutingDailyID, GDD.GroutingMouldCode");
-                DataTable dt = IDBConnection.GetSqlResultToDt(sbSql.ToString(), list.ToArray());
+                DataTable dt = conn.GetSqlResultToDt(sbSql.ToString(), list.ToArray());
                 ServiceResultEntity res = new ServiceResultEntity();
                 if (dt == null || dt.Rows.Count == 0)
                 {
@@ -270,9 +270,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
             }
             finally
             {
-                if (IDBConnection.ConnState == ConnectionState.Open)
+                if (conn.ConnState == ConnectionState.Open)
                 {
-                    IDBConnection.Close();
+                    conn.Close();
                 }
             }
         }
