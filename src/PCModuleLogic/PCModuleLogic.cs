@@ -488,7 +488,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
             }
         }
         /// <summary>
-        /// 灌浆线配置界面[模具使用记录]查询接口
+        /// 灌浆线配置界面[模具履历]查询接口
         /// </summary>
         /// <param name="groutingId"></param>
         /// <param name="detailId"></param>
