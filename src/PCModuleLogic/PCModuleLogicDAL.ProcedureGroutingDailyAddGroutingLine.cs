@@ -268,7 +268,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     new OracleParameter("out_Message",OracleDbType.Varchar2,100,null,ParameterDirection.Output)
                 };
                 DataSet ds = dbTransaction.ExecStoredProcedure("PRO_PM_ReplacedGroutingInfo", oraPms);
-                string result = ((DbParameter)oraPms[oraPms.Length - 2]).Value.ToString();
+                string result = oraPms[oraPms.Length - 2].Value.ToString();
 
                 if (result != "0")
                 {
