@@ -410,7 +410,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 sb.Append(":CreateUserID,:UpdateTime,:UpdateUserID,:OPTimeStamp)");
 
                 OracleParameter[] opa = new OracleParameter[]{
-					new OracleParameter(":GroutingLineID",OracleDbType.Int64,Convert.ToInt64(lngId),ParameterDirection.Input),
+					new OracleParameter(":GroutingLineID",OracleDbType.Int64,lngId,ParameterDirection.Input),
 					new OracleParameter(":BuildingNo",OracleDbType.NVarchar2,groutingLineEntity.BUILDINGNO,ParameterDirection.Input),
 					new OracleParameter(":FloorNo",OracleDbType.NVarchar2,groutingLineEntity.FLOORNO,ParameterDirection.Input),
 					new OracleParameter(":GroutingLineNo",OracleDbType.NVarchar2,groutingLineEntity.GROUTINGLINENO,ParameterDirection.Input),
@@ -462,8 +462,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     sb.Append(":CreateUserID,:UpdateTime,:UpdateUserID,:OPTimeStamp)");
 
                     opa = new OracleParameter[]{
-						new OracleParameter(":GroutingLineDetailID",OracleDbType.Int64,Convert.ToInt64(detailId),ParameterDirection.Input),
-						new OracleParameter(":GroutingLineID",OracleDbType.Int64,Convert.ToInt64(lngId),ParameterDirection.Input),
+						new OracleParameter(":GroutingLineDetailID",OracleDbType.Int64,detailId,ParameterDirection.Input),
+						new OracleParameter(":GroutingLineID",OracleDbType.Int64,lngId,ParameterDirection.Input),
 						new OracleParameter(":GroutingMouldCode",OracleDbType.NVarchar2,groutingDetailEntity.GROUTINGMOULDCODE,ParameterDirection.Input),
 						new OracleParameter(":MouldCode",OracleDbType.NVarchar2,groutingDetailEntity.MOULDCODE,ParameterDirection.Input),
 						new OracleParameter(":GoodsID",OracleDbType.Int64,groutingDetailEntity.GOODSID,ParameterDirection.Input),
