@@ -49,7 +49,6 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 
                 #region 保存数据
 
-                strSql = "";
                 strSql = "UPDATE TP_PC_Procedure SET  " +
                             "ProcedureName=:procedureName, " +
                             "ProcedureCode=:ProcedureCode, " +
