@@ -266,7 +266,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     new OracleParameter("out_Result",OracleDbType.Varchar2,100,null,ParameterDirection.Output),
                     new OracleParameter("out_Message",OracleDbType.Varchar2,100,null,ParameterDirection.Output)
                 };
-                DataSet ds = dbTransaction.ExecStoredProcedure("PRO_PM_ReplacedGroutingInfo", oraPms);
+                dbTransaction.ExecStoredProcedure("PRO_PM_ReplacedGroutingInfo", oraPms);
                 string result = oraPms[oraPms.Length - 2].Value.ToString();
 
                 if (result != "0")
