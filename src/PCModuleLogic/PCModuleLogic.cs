@@ -278,7 +278,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         }
         private static string GetFPM2105SQL()
         {
-            string sqlStr = @"SELECT 0 as Sel,
+            return @"SELECT 0 as Sel,
        GDD.GroutingDailyID,
        GDD.GroutingLineDetailID,
        GDD.GroutingDailyDetailID,
@@ -310,7 +310,6 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
     ON DD.DictionaryID = GDD.NoGroutingRreason
  WHERE GD.AccountID = :AccountID
    AND GD.ValueFlag = 1";
-            return sqlStr;
         }
         #endregion
         /// <summary>
