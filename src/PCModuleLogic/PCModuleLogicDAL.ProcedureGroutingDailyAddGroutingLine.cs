@@ -49,7 +49,6 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 
                 #region 保存数据
 
-                strSql = "";
                 strSql = "UPDATE TP_PC_Procedure SET  " +
                             "ProcedureName=:procedureName, " +
                             "ProcedureCode=:ProcedureCode, " +
@@ -267,8 +266,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     new OracleParameter("out_Result",OracleDbType.Varchar2,100,null,ParameterDirection.Output),
                     new OracleParameter("out_Message",OracleDbType.Varchar2,100,null,ParameterDirection.Output)
                 };
-                DataSet ds = dbTransaction.ExecStoredProcedure("PRO_PM_ReplacedGroutingInfo", oraPms);
-                string result = ((DbParameter)oraPms[oraPms.Length - 2]).Value.ToString();
+                dbTransaction.ExecStoredProcedure("PRO_PM_ReplacedGroutingInfo", oraPms);
+                string result = oraPms[oraPms.Length - 2].Value.ToString();
 
                 if (result != "0")
                 {
@@ -410,7 +409,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 sb.Append(":CreateUserID,:UpdateTime,:UpdateUserID,:OPTimeStamp)");
 
                 OracleParameter[] opa = new OracleParameter[]{
-					new OracleParameter(":GroutingLineID",OracleDbType.Int64,Convert.ToInt64(lngId),ParameterDirection.Input),
+					new OracleParameter(":GroutingLineID",OracleDbType.Int64,lngId,ParameterDirection.Input),
 					new OracleParameter(":BuildingNo",OracleDbType.NVarchar2,groutingLineEntity.BUILDINGNO,ParameterDirection.Input),
 					new OracleParameter(":FloorNo",OracleDbType.NVarchar2,groutingLineEntity.FLOORNO,ParameterDirection.Input),
 					new OracleParameter(":GroutingLineNo",OracleDbType.NVarchar2,groutingLineEntity.GROUTINGLINENO,ParameterDirection.Input),
@@ -462,8 +461,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     sb.Append(":CreateUserID,:UpdateTime,:UpdateUserID,:OPTimeStamp)");
 
                     opa = new OracleParameter[]{
-						new OracleParameter(":GroutingLineDetailID",OracleDbType.Int64,Convert.ToInt64(detailId),ParameterDirection.Input),
-						new OracleParameter(":GroutingLineID",OracleDbType.Int64,Convert.ToInt64(lngId),ParameterDirection.Input),
+						new OracleParameter(":GroutingLineDetailID",OracleDbType.Int64,detailId,ParameterDirection.Input),
+						new OracleParameter(":GroutingLineID",OracleDbType.Int64,lngId,ParameterDirection.Input),
 						new OracleParameter(":GroutingMouldCode",OracleDbType.NVarchar2,groutingDetailEntity.GROUTINGMOULDCODE,ParameterDirection.Input),
 						new OracleParameter(":MouldCode",OracleDbType.NVarchar2,groutingDetailEntity.MOULDCODE,ParameterDirection.Input),
 						new OracleParameter(":GoodsID",OracleDbType.Int64,groutingDetailEntity.GOODSID,ParameterDirection.Input),
