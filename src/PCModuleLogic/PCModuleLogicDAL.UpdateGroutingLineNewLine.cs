@@ -33,7 +33,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
             ServiceResultEntity result = new ServiceResultEntity();
             int iResult = 0;
 
-            IDBTransaction dBTransactionMes = ClsDbFactory.CreateDBTransaction(DataBaseType.OracleMesDB, DataManager.ConnectionString);
+            IDBTransaction dBTransactionMes = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 dBTransactionMes.Connect();
