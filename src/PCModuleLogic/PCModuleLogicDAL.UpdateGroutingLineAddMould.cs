@@ -15,11 +15,11 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
     {
 
         /// <summary>
-        /// 班次添加模具处理
+        /// 成型线添加模具处理
         /// </summary>
         /// <param name="groutingLineID">产线ID</param>
         /// <param name="groutingLineCode">产线编码</param>
-        /// <param name="lineTimeStamp">班次时间戳</param>
+        /// <param name="lineTimeStamp">成型线时间戳</param>
         /// <param name="detailList">模具明细</param>
         /// <param name="user">操作用户</param>
         /// <returns>处理结果</returns>
@@ -79,7 +79,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 
                 #endregion
                 StringBuilder strSQL = new StringBuilder();
-                #region 更新班次模具数量
+                #region 更新成型线模具数量
 
                 strSQL.Append("update TP_PC_GroutingLine SET ");
                 strSQL.Append("MouldQuantity=MouldQuantity+:MouldQuantity,");
@@ -98,7 +98,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     trans.Rollback();
                     trans.Disconnect();
                     resultEntity.Status = ServiceResultStatus.Fail;
-                    resultEntity.OtherStatus = (int)ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;        //数据已更换，刷新班次
+                    resultEntity.OtherStatus = (int)ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;        //数据已更换，刷新成型线
                     return resultEntity;
                 }
 
