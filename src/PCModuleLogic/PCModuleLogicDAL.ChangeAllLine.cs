@@ -153,7 +153,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                         }
                         #endregion
 
-                        int MouldRecordEndDate = 0;
+                        int lastMouldRecordID = 0;
                         #region 更新之前包模的结束时间
                         if (detaiEntity.MOULDSTATUS != 1)
                         {
@@ -170,7 +170,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     };
 
                             var dsLastMouldRecord = dbTransaction.GetSqlResultToDs(sbSql.ToString(), param4);
-                            MouldRecordEndDate = Convert.ToInt32(dsLastMouldRecord.Tables[0].Rows[0][0]);
+                            lastMouldRecordID = Convert.ToInt32(dsLastMouldRecord.Tables[0].Rows[0][0]);
 
                             sbSql.Clear();
                             sbSql.Append("update TP_PC_GMouldRecord");
@@ -180,7 +180,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                             OracleParameter[] param6 = new OracleParameter[]
                     {
                         new OracleParameter(":ENDDATE", OracleDbType.Date, AccountDate, ParameterDirection.Input),
-                        new OracleParameter(":GMouldRecordID", OracleDbType.Int32, MouldRecordEndDate, ParameterDirection.Input),
+                        new OracleParameter(":GMouldRecordID", OracleDbType.Int32, lastMouldRecordID, ParameterDirection.Input),
                         new OracleParameter(":ACCOUNTID", OracleDbType.Int32, user.AccountID, ParameterDirection.Input)
                     };
                             var r = dbTransaction.ExecuteNonQuery(sbSql.ToString(), param6);
