@@ -56,8 +56,6 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     //判断正在使用磨具状态
                     if (detaiEntity.MOULDSTATUS != 0)
                     {
-                        string newUUID = Guid.NewGuid().ToString();
-
                         sbSql.Clear();
                         sbSql.Append("update TP_PC_GroutingLineDetail");
                         sbSql.Append(" set GMouldStatus =3,");
@@ -183,7 +181,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                         new OracleParameter(":GMouldRecordID", OracleDbType.Int32, lastMouldRecordID, ParameterDirection.Input),
                         new OracleParameter(":ACCOUNTID", OracleDbType.Int32, user.AccountID, ParameterDirection.Input)
                     };
-                            var r = dbTransaction.ExecuteNonQuery(sbSql.ToString(), param6);
+                            dbTransaction.ExecuteNonQuery(sbSql.ToString(), param6);
                         }
                         #endregion
 
