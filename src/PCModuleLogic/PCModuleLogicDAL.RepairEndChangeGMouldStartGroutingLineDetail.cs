@@ -18,7 +18,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
             StringBuilder strbSql = new StringBuilder();
 
             int iRow = 0;
-            IDBTransaction dbTran = ClsDbFactory.CreateDBTransaction(DataBaseType.OracleDb, DataManager.ConnectionString);
+            IDBTransaction dbTran = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
 
             try
             {
@@ -192,7 +192,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
             StringBuilder strbSql = new StringBuilder();
 
             int iRow = 0;
-            IDBTransaction dbTran = ClsDbFactory.CreateDBTransaction(DataBaseType.OracleDb, DataManager.ConnectionString);
+            IDBTransaction dbTran = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
 
             try
             {

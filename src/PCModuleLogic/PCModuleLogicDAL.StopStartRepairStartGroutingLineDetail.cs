@@ -19,7 +19,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         public static int StopGroutingLineDetail(DataTable dtGroutingLineDetail,SUserInfo user)
         {
             int result = 0;
-            IDBTransaction cnn = ClsDbFactory.CreateDBTransaction(DataBaseType.OracleDb, DataManager.ConnectionString);
+            IDBTransaction cnn = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 cnn.Connect();
@@ -135,7 +135,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         public static int StartGroutingLineDetail(DataTable dtGroutingLineDetail, SUserInfo user)
         {
             int result = 0;
-            IDBTransaction cnn = ClsDbFactory.CreateDBTransaction(DataBaseType.OracleDb, DataManager.ConnectionString);
+            IDBTransaction cnn = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 cnn.Connect();
@@ -242,7 +242,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         public static int RepairStartGroutingLineDetail(DataTable dtGroutingLineDetail, SUserInfo user)
         {
             int result = 0;
-            IDBTransaction cnn = ClsDbFactory.CreateDBTransaction(DataBaseType.OracleDb, DataManager.ConnectionString);
+            IDBTransaction cnn = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 cnn.Connect();
