@@ -140,10 +140,10 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                                                 new OracleParameter(":GroutingLineDetailID",OracleDbType.Int32,dtGroutingLineDetail.Rows[i]["GroutingLineDetailID"],ParameterDirection.Input)
                                                 };
                     DataSet dsLastChange = dBTransaction.GetSqlResultToDs(sbSQL.ToString(), parm);
-                    int? lastTheGMouldRecordID = null;
+                    int? lastGMouldRecordID = null;
                     if (dsLastChange != null && dsLastChange.Tables[0].Rows.Count > 0)
                     {
-                        lastTheGMouldRecordID = Convert.ToInt32(dsLastChange.Tables[0].Rows[0]["LastGMouldRecordID"]);
+                        lastGMouldRecordID = Convert.ToInt32(dsLastChange.Tables[0].Rows[0]["LastGMouldRecordID"]);
                     }
 
 
@@ -217,7 +217,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                                                 new OracleParameter(":UpdateUserID",OracleDbType.Int32,user.UserID,ParameterDirection.Input),
                                                 new OracleParameter(":StandardGroutingCount",OracleDbType.Int32,dtGroutingLineDetail.Rows[i]["StandardGroutingCount"],ParameterDirection.Input),
                                                 new OracleParameter(":GroutingCount",OracleDbType.Int32,(gCount==null || gCount==DBNull.Value)?0:gCount,ParameterDirection.Input),
-                                                new OracleParameter(":LastGMouldRecordID",OracleDbType.Int32,lastTheGMouldRecordID,ParameterDirection.Input)
+                                                new OracleParameter(":LastGMouldRecordID",OracleDbType.Int32,lastGMouldRecordID,ParameterDirection.Input)
                                                 };
                     count += dBTransaction.ExecuteNonQuery(sbSQL.ToString(), parm);
 
@@ -229,7 +229,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     parm = new OracleParameter[]{
                                                 new OracleParameter(":Remarks",OracleDbType.NVarchar2,dtGroutingLineDetail.Rows[i]["RecordRemarks"],ParameterDirection.Input),
                                                 new OracleParameter(":UpdateUserID",OracleDbType.Int32,user.UserID,ParameterDirection.Input),
-                                                new OracleParameter(":GMouldRecordID",OracleDbType.Int32,lastTheGMouldRecordID,ParameterDirection.Input),
+                                                new OracleParameter(":GMouldRecordID",OracleDbType.Int32,lastGMouldRecordID,ParameterDirection.Input),
                                                 new OracleParameter(":ChangedMouldCode",OracleDbType.Varchar2,dtGroutingLineDetail.Rows[i]["MouldCode"],ParameterDirection.Input),
                                                 new OracleParameter(":GroutingLineDetailID",OracleDbType.Int32,lastNewDetailID,ParameterDirection.Input)
                                                 };
