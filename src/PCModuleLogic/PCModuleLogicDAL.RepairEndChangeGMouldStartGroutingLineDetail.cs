@@ -184,7 +184,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
             return iRow;
         }
         /// <summary>
-        /// 改模完成
+        /// 改模开始
         /// </summary>
         public static int ChangeGMouldStartGroutingLineDetail(DataTable dtGroutingLineDetail, Service.DataModels.SUserInfo user)
         {
