@@ -18,7 +18,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
             StringBuilder strbSql = new StringBuilder();
 
             int iRow = 0;
-            IDBTransaction dbTran = ClsDbFactory.CreateDBTransaction(DataBaseType.OracleDb, DataManager.ConnectionString);
+            IDBTransaction dbTran = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
 
             try
             {
@@ -184,7 +184,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
             return iRow;
         }
         /// <summary>
-        /// 改模完成
+        /// 改模开始
         /// </summary>
         public static int ChangeGMouldStartGroutingLineDetail(DataTable dtGroutingLineDetail, Service.DataModels.SUserInfo user)
         {
@@ -192,7 +192,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
             StringBuilder strbSql = new StringBuilder();
 
             int iRow = 0;
-            IDBTransaction dbTran = ClsDbFactory.CreateDBTransaction(DataBaseType.OracleDb, DataManager.ConnectionString);
+            IDBTransaction dbTran = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
 
             try
             {
