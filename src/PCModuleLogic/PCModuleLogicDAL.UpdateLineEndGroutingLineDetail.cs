@@ -87,7 +87,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                         new OracleParameter (":OPTimeStamp",OracleDbType.TimeStamp ,dtGroutingLineDetail.Rows[0]["LineOPTimeStamp"],ParameterDirection.Input),
                         new OracleParameter (":GroutingLineID",OracleDbType.Int32 ,dtGroutingLineDetail.Rows[0]["GroutingLineID"],ParameterDirection.Input)
                      };
-                    Int32 icountF = (Int32)its.ExecuteNonQuery(strFroUp.ToString(), parasMod);
+                    Int32 icountF = its.ExecuteNonQuery(strFroUp.ToString(), parasMod);
                     if (icountF == 0)
                     {
                         its.Rollback();
@@ -114,7 +114,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                          new OracleParameter (":UpdateUserID",OracleDbType.Int32 ,user.UserID,ParameterDirection.Input),
                         new OracleParameter (":OPTimeStamp",OracleDbType.TimeStamp ,dtGroutingLineDetail.Rows[i]["OPTimeStamp"],ParameterDirection.Input)
                      };
-                    Int32 iUp = (Int32)its.ExecuteNonQuery(striDelete.ToString(), parasMod);
+                    Int32 iUp = its.ExecuteNonQuery(striDelete, parasMod);
                     if (iUp == 0)
                     {
                         optimeflag = true;
@@ -207,7 +207,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                                     new OracleParameter (":GroutingCount",OracleDbType.Int32 ,dtGroutingLineDetail.Rows[i]["GroutingCount"],ParameterDirection.Input),
                                     new OracleParameter (":LastGMouldRecordID",OracleDbType.Int32 ,LastGMouldRecordID,ParameterDirection.Input)                                    
                                          };
-                    iresult = iresult + (Int32)its.ExecuteNonQuery(strFor.ToString(), parasMod);
+                    iresult = iresult + its.ExecuteNonQuery(strFor.ToString(), parasMod);
                     strFor.Clear();
                     strFor.Append("Update TP_PC_GMouldRecord set EndDate=trunc(sysdate),Remarks=:Remarks,UpdateUserID=:UpdateUserID,ChangedMouldCode=:ChangedMouldCode,ChangedGoodsID=:GoodsID,ChangedDetailID=:GroutingLineDetailID where GMouldRecordID=:GMouldRecordID");
                     parasMod = new OracleParameter[] { 
@@ -218,7 +218,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                                 new OracleParameter (":GoodsID",OracleDbType.Int32 ,dtGroutingLineDetail.Rows[i]["GoodsID"],ParameterDirection.Input),
                                 new OracleParameter (":GroutingLineDetailID",OracleDbType.Int32 ,GroutingLineDetailIDNew ,ParameterDirection.Input)
                          };
-                    iresult = iresult + (Int32)its.ExecuteNonQuery(strFor.ToString(), parasMod);
+                    iresult = iresult + its.ExecuteNonQuery(strFor.ToString(), parasMod);
 
                     #region 模具状态为换线 ,以前没有有为其更换过模具信息
                     if (dtGroutingLineDetail.Rows[i]["MouldID"] + string.Empty == string.Empty)
@@ -240,7 +240,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                                     ,new OracleParameter (":mouldid", OracleDbType.Int32, mouldIDTemp, ParameterDirection.Input)
                                     , new OracleParameter (":GroutingLineDetailID", OracleDbType.Int32, GroutingLineDetailIDNew, ParameterDirection.Input)
                                      };
-                        iresult = iresult + (Int32)its.ExecuteNonQuery(sqlMOutput, parasMOutput);
+                        iresult = iresult + its.ExecuteNonQuery(sqlMOutput, parasMOutput);
                     }
 
                     if (lstChangeMouldID.Contains(mouldIDTemp))//本次已经修改过的模具状态则不需再改了
@@ -293,7 +293,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                                      , new OracleParameter (":ACCOUNTID", OracleDbType.Int32, user.AccountID, ParameterDirection.Input)
                                       ,new OracleParameter (":USERID", OracleDbType.Int32, user.UserID, ParameterDirection.Input)
                                      };
-                    iresult = iresult + (Int32)its.ExecuteNonQuery(sqlMGainHistory, parasInHistory);
+                    iresult = iresult + its.ExecuteNonQuery(sqlMGainHistory, parasInHistory);
 
                     string sqlMChangeStatus = @"UPDATE tp_pc_mould m
    SET m.premouldstatus      = m.mouldstatus
@@ -309,7 +309,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                          , new OracleParameter (":mouldid", OracleDbType.Int32, dtGroutingLineDetail.Rows[i]["MouldID"], ParameterDirection.Input)
                          , new OracleParameter (":GroutingLineDetailID", OracleDbType.Int32, GroutingLineDetailIDNew, ParameterDirection.Input)
                         };
-                    iresult = iresult + (Int32)its.ExecuteNonQuery(sqlMChangeStatus, parasMChangeStatus);
+                    iresult = iresult + its.ExecuteNonQuery(sqlMChangeStatus, parasMChangeStatus);
                     #endregion
                     #endregion
                 }
