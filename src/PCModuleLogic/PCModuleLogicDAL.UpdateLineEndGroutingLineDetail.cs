@@ -104,7 +104,6 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 #region 修改备注为空的状态为无效
                 List<int> lstChangeMouldID = new List<int>();//一个成型线本次添加模具列表，用于一种模具情况下只记录一次模具状态变更记录、
 
-                Int32? GMouldRecordID = null;
                 for (int i = 0; i < dtGroutingLineDetail.Rows.Count; i++)
                 {
                     StringBuilder strFor = new StringBuilder();
