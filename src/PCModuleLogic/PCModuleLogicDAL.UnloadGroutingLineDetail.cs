@@ -26,7 +26,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 OracleParameter[] pams = null;
                 StringBuilder sbSql = new StringBuilder();
                 string sql = "";
-                int groutingCount = 0;
+                int gMouldRecordID = 0;
                 bool rollback = false;
 
                 if (dtGroutingLineDetail.Rows.Count > 0)
@@ -51,7 +51,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     //获取模具拆卸记录ID
                     sbSql.Clear();
                     sbSql.Append("select SEQ_PC_GMouldRecord_ID.nextval from dual");
-                    groutingCount = Convert.ToInt32(dbTransaction.GetSqlResultToStr(sbSql.ToString()));
+                    gMouldRecordID = Convert.ToInt32(dbTransaction.GetSqlResultToStr(sbSql.ToString()));
 
                     sbSql.Clear();
                     sbSql.Append("insert into TP_PC_GMouldRecord");
@@ -78,7 +78,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                         new OracleParameter(":AccountID",OracleDbType.Int32,user.AccountID,ParameterDirection.Input),
                         new OracleParameter(":CreateUserID",OracleDbType.Int32,user.UserID,ParameterDirection.Input),
                         new OracleParameter(":UpdateUserID",OracleDbType.Int32,user.UserID,ParameterDirection.Input),
-                        new OracleParameter(":GMouldRecordID",OracleDbType.Int32,groutingCount,ParameterDirection.Input)
+                        new OracleParameter(":GMouldRecordID",OracleDbType.Int32,gMouldRecordID,ParameterDirection.Input)
                     };
                     res += dbTransaction.ExecuteNonQuery(sbSql.ToString(), pams);
 
@@ -88,7 +88,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     sbSql.Append("update TP_PC_GroutingLineDetail set GMouldStatus=6,LastGMouldRecordID=:LastGMouldRecordID, MouldID = null,MouldOutputNo=null, Valueflag = '0', ");
                     sbSql.Append("UpdateUserID=:UpdateUserID,EndUsedDate=trunc(sysdate) where  GroutingLineDetailID=:GroutingLineDetailID and OPTimeStamp=:OPTimeStamp and GMouldStatus=1");
                     pams = new OracleParameter[]{
-                        new OracleParameter(":LastGMouldRecordID",OracleDbType.Int32,groutingCount,ParameterDirection.Input),
+                        new OracleParameter(":LastGMouldRecordID",OracleDbType.Int32,gMouldRecordID,ParameterDirection.Input),
                         new OracleParameter(":UpdateUserID",OracleDbType.Int32, user.UserID,ParameterDirection.Input),
                         new OracleParameter(":GroutingLineDetailID",OracleDbType.Int32,dtGroutingLineDetail.Rows[k]["GroutingLineDetailID"],ParameterDirection.Input),
                         new OracleParameter(":OPTimeStamp",OracleDbType.TimeStamp,dtGroutingLineDetail.Rows[k]["OPTimeStamp"],ParameterDirection.Input)
