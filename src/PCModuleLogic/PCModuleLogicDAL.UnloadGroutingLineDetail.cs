@@ -45,7 +45,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                         return res = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     }
                 }
-                List<int> ls = new List<int>();
+                List<int> usedMouldID = new List<int>();
                 for (int k = 0; k < dtGroutingLineDetail.Rows.Count; k++)
                 {
                     //获取模具拆卸记录ID
@@ -107,9 +107,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     }
 
                     int MouldID = Convert.ToInt32(dtGroutingLineDetail.Rows[k]["MouldID"]);
-                    if (ls.Contains(MouldID))
+                    if (usedMouldID.Contains(MouldID))
                         continue;
-                    ls.Add(MouldID);
+                    usedMouldID.Add(MouldID);
                     object obj = dtGroutingLineDetail.Rows[k]["MouldOutputNo"];
                     if (obj != null && obj != DBNull.Value && String.Concat(obj) != "0")
                     {
