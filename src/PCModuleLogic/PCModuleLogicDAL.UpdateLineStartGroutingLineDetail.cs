@@ -28,7 +28,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 OracleParameter[] Params = null;
                 System.Text.StringBuilder myBuilder = new System.Text.StringBuilder();
                 int GMouldRecordID = 0;
-                bool isSave = false;
+                bool dataChanged = false;
                 //注浆线申请记录   
                 if (dtGroutingLineDetail.Rows.Count > 0)
                 {
@@ -97,7 +97,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     int count = transaction.ExecuteNonQuery(myBuilder.ToString(), Params);
                     if (count == 0)
                     {
-                        isSave = true;
+                        dataChanged = true;
                         break;
                     }
                     result += count;
@@ -293,7 +293,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     #endregion
                     #endregion
                 }
-                if (isSave)
+                if (dataChanged)
                 {
                     result = (int)Constant.ReturnValue.CS_OPTIMESTAMPCHECK_ERROR;
                     transaction.Rollback();
