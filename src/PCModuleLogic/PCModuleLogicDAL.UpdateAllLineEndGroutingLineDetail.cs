@@ -151,7 +151,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 int? iID = null;
                 if (dtGroutingLineDetail != null)
                 {
-                    List<int> moulidList = new List<int>();
+                    List<int> usedMouldID = new List<int>();
                     for (int i = 0; i < dtGroutingLineDetail.Rows.Count; i++)
                     {
                         // 获取下一个Key
@@ -259,12 +259,12 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                             #endregion
                         }
 
-                        if (moulidList.Contains(mouldID))
+                        if (usedMouldID.Contains(mouldID))
                         {
                             continue;
                         }
 
-                        moulidList.Add(mouldID);
+                        usedMouldID.Add(mouldID);
 
                         #region 模具使用履历保存
 
