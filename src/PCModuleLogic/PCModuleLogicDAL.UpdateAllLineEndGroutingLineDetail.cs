@@ -148,7 +148,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 iCompletedCount += trans.ExecuteNonQuery(strSQL.ToString(), para);
                 #endregion
 
-                int? iID = null;
+                int? newGroutingLineDetailID = null;
                 if (dtGroutingLineDetail != null)
                 {
                     List<int> usedMouldID = new List<int>();
@@ -157,7 +157,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                         // 获取下一个Key
                         strSQL.Clear();
                         strSQL.Append("select SEQ_PC_GroutingLineDetail_ID.nextval from dual");
-                        iID = Convert.ToInt32(trans.GetSqlResultToStr(strSQL.ToString()));
+                        newGroutingLineDetailID = Convert.ToInt32(trans.GetSqlResultToStr(strSQL.ToString()));
 
                         if (dtGroutingLineDetail.Rows[i]["MouldCode"] + "" == "")
                         {
@@ -212,7 +212,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                         strSQL.Append(" )");
 
                         para = new OracleParameter[]{
-                            new OracleParameter(":GroutingLineDetailID",OracleDbType.Int32, iID, ParameterDirection.Input),
+                            new OracleParameter(":GroutingLineDetailID",OracleDbType.Int32, newGroutingLineDetailID, ParameterDirection.Input),
                             new OracleParameter(":GroutingLineID",OracleDbType.Int32, groutingLineID, ParameterDirection.Input),
 				            new OracleParameter(":GroutingMouldCode",OracleDbType.Varchar2,dtGroutingLineDetail.Rows[i]["GroutingMouldCode"],ParameterDirection.Input),
                             new OracleParameter(":MouldSource",OracleDbType.Char,dtGroutingLineDetail.Rows[i]["MouldSource"],ParameterDirection.Input),
@@ -251,7 +251,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                             para = new OracleParameter[]{
                             new OracleParameter(":OutputNo", OracleDbType.Int32, mouldOutputNo, ParameterDirection.Input),
                                 new OracleParameter(":mouldid", OracleDbType.Int32, mouldID, ParameterDirection.Input),
-                                new OracleParameter(":GroutingLineDetailID",OracleDbType.Int32, iID, ParameterDirection.Input)
+                                new OracleParameter(":GroutingLineDetailID",OracleDbType.Int32, newGroutingLineDetailID, ParameterDirection.Input)
                                 };
 
                             //应该是影响一条记录
@@ -307,7 +307,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 
                         para = new OracleParameter[]
                         {
-                            new OracleParameter(":GroutingLineDetailID",OracleDbType.Int32, iID, ParameterDirection.Input),
+                            new OracleParameter(":GroutingLineDetailID",OracleDbType.Int32, newGroutingLineDetailID, ParameterDirection.Input),
                             new OracleParameter(":changeID",OracleDbType.Int32, changeID, ParameterDirection.Input),
 				            new OracleParameter(":MouldID",OracleDbType.Int32,dtGroutingLineDetail.Rows[i]["MouldID"],ParameterDirection.Input),
                             new OracleParameter(":MOULDCODE",OracleDbType.Varchar2,dtGroutingLineDetail.Rows[i]["MOULDCODE"],ParameterDirection.Input),
@@ -336,7 +336,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 				            new OracleParameter(":changeid",OracleDbType.Int32, changeID,ParameterDirection.Input),
                             new OracleParameter(":userid",OracleDbType.Int32, user.UserID, ParameterDirection.Input),
                             new OracleParameter(":mouldid",OracleDbType.Int32, dtGroutingLineDetail.Rows[i]["MouldID"], ParameterDirection.Input),
-                            new OracleParameter(":GroutingLineDetailID",OracleDbType.Int32, iID, ParameterDirection.Input)
+                            new OracleParameter(":GroutingLineDetailID",OracleDbType.Int32, newGroutingLineDetailID, ParameterDirection.Input)
                         };
 
                         iCompletedCount += trans.ExecuteNonQuery(strMouldSQL, para);
