@@ -11,11 +11,11 @@ using Oracle.DataAccess.Client;
 namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
 {
     /// <summary>
-    /// PCLogicDAL 的摘要说明
+    /// PCModuleLogicDAL 的摘要说明
     /// </summary>
     public partial class PCModuleLogicDAL
     {
-        /// <summary>/// 整线变产或者挂模到模仁     /// </summary>
+        /// <summary>整线变产或者挂模到模仁</summary>
         public static int UpdateAllLineStartGroutingLineDetail(DataTable dtGroutingLineDetail, int groutingLineID, DateTime lineOPTimeStamp, SUserInfo user)
         {
             int iResult = 0;
