@@ -33,10 +33,10 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                     List<string> mouldBarcodes = new List<string>();
                     foreach (DataRow item in drs)
                     {
-                        string mouldBarcode = item["MouldID"].ToString();
-                        if (!mouldBarcodes.Contains(mouldBarcode))
+                        string mouldID = item["MouldID"].ToString();
+                        if (!mouldBarcodes.Contains(mouldID))
                         {
-                            mouldBarcodes.Add(mouldBarcode);
+                            mouldBarcodes.Add(mouldID);
                         }
                     }
                     List<string> mouldParaNames = new List<string>();
