@@ -22,7 +22,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         /// <returns></returns>
         public static DataSet GetProductionLineDetail(int lineID)
         {
-            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 conn.Open();
@@ -71,7 +71,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         /// <returns></returns>
         public static DataSet SearchProductionLine(ProductionLineEntity productionLine, SUserInfo sUserInfo)
         {
-            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 conn.Open();
@@ -122,7 +122,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         /// <returns></returns>
         public static DataSet SearchClassesSetting(SearchClassesSettingEntity searchEntity, SUserInfo sUserInfo)
         {
-            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 conn.Open();
@@ -161,7 +161,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         /// <returns></returns>
         public static DataSet SearchClassesDetail(int classesSettingID, SUserInfo sUserInfo)
         {
-            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 conn.Open();
@@ -191,7 +191,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         #region 配置界面'删除工序前的判断'
         public static bool GetAllowDelete(int procedureID)
         {
-            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 conn.Open();
@@ -225,7 +225,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         #region 灌浆日清单
         public static ServiceResultEntity GetFPM2105Data(GroutingDailyEntity se, SUserInfo user)
         {
-            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 conn.Open();
@@ -320,7 +320,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         /// <returns></returns>
         public static DataSet GetGroutingLine(GroutingLineEntity groutingLineEntity, SUserInfo user)
         {
-            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 conn.Open();
@@ -377,7 +377,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         /// <returns></returns>
         public static DataSet GetGroutingLineDetailByMainId(int groutingId, string groutingIds, int PurviewTypeId, SUserInfo user)
         {
-            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 conn.Open();
@@ -459,7 +459,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         /// <returns></returns>
         public static DataSet GetMouldRecordByMainId(int? groutingId, int? detailId, DateTime? TimeStart, DateTime? TimeEnd, SUserInfo user)
         {
-            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 conn.Open();
@@ -495,7 +495,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         /// <returns></returns>
         public static DataSet GetMouldHistoryByMainId(int? groutingId, int? detailId, DateTime? TimeStart, DateTime? TimeEnd, SUserInfo user)
         {
-            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 conn.Open();
@@ -530,7 +530,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         /// <returns></returns>
         public static DataSet GetLineChange(GetLineChangeEntity glcEntity, SUserInfo userInfo)
         {
-            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 conn.Open();
@@ -569,7 +569,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         /// <returns></returns>
         public static DataSet GetGroutingLineUserDetailByMainId(int GroutingLineID)
         {
-            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 conn.Open();
@@ -612,7 +612,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         /// <returns></returns>
         public static DataSet GetGMouldRecordInfoByMainId(GMouldRecordEntity entity)
         {
-            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBConnection conn = ClsDbFactory.CreateDBConnection(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 conn.Open();

@@ -24,7 +24,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
             ServiceResultEntity result = new ServiceResultEntity();
 
             int iCompletedCount = 0;
-            IDBTransaction trans = ClsDbFactory.CreateDBTransaction(DataBaseType.Default, DataManager.ConnectionString);
+            IDBTransaction trans = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 trans.Connect();

@@ -21,7 +21,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
         public static int UpdateLineStartGroutingLineDetail(DataTable dtGroutingLineDetail, SUserInfo user)
         {
             int result = 0;
-            IDBTransaction transaction = ClsDbFactory.CreateDBTransaction(DataBaseType.OracleDirect, DataManager.ConnectionString);
+            IDBTransaction transaction = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
             try
             {
                 transaction.Connect();

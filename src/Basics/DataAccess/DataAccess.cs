@@ -6,16 +6,11 @@ namespace Brisalin.LANLEVO.PRD.Basics.DataAccess
 {
     #region 数据库类型
     /// <summary>
-    /// 数据库类型(各写法都指同一个Oracle数据库)
+    /// 数据库类型
     /// </summary>
     public enum DataBaseType
     {
-        Oracle = 0,
-        ORACLE = Oracle,
-        OracleDb = Oracle,
-        OracleDirect = Oracle,
-        OracleMesDB = Oracle,
-        Default = Oracle
+        Oracle = 0
     }
     #endregion
 
