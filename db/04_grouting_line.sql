@@ -231,7 +231,7 @@ $$
 
 -- 成型线的模位: one line by GroutingLineID, or those of the comma list GroutingLineIDS (both null:
 -- all lines of the account); valid positions only; with PurviewTypeId (not 0) only the lines that
--- UserID holds under that type. LineOPTimeStamp is the line's, which the position jobs check.
+-- UserID holds under that type. LineOPTimeStamp is the line's, which the position writes check.
 CREATE OR REPLACE PROCEDURE PRO_PC_GetGLineDetailByMainId(
   GroutingLineID  IN NUMBER,
   GroutingLineIDS IN VARCHAR2,

@@ -100,7 +100,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic.Tests
         private const string ChangeColumns = RepairColumns + ", d.MouldOutputNo, 3 AS mouldstatus, '' AS ScrapReason, '' AS ScrapResponsibility";
         private const string EndColumns = RepairColumns + ", d.MouldSource, d.GroutingCount, d.GroutingMouldCode, d.GoodsID, d.MouldOutputNo, d.StandardGroutingCount, 'new' AS RreasonRemarks";
 
-        /// <summary>The positions as the line screen sends them to the batch jobs: the columns they read.</summary>
+        /// <summary>The positions as the line screen sends them to the batch methods: the columns they read.</summary>
         private static DataTable Batch(string columns, params int[] ids)
         {
             return Db.Query("SELECT d.GroutingLineID, l.OPTimeStamp AS LineOPTimeStamp, d.GroutingLineDetailID, d.OPTimeStamp, 'rec' AS RecordRemarks" + columns
