@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Transactions;
@@ -50,12 +51,12 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 new OracleParameter(":GoodsID", OracleDbType.Int32, detailEntity.GOODSID, ParameterDirection.Input),
                 new OracleParameter(":GroutingCount", OracleDbType.Decimal, detailEntity.GROUTINGCOUNT, ParameterDirection.Input),
                 new OracleParameter(":GMouldStatus", OracleDbType.Int32, detailEntity.MOULDSTATUS, ParameterDirection.Input),
-                new OracleParameter(":BeginUsedDate", OracleDbType.NVarchar2, detailEntity.BEGINUSEDDATE.ToString("yyyy-MM-dd HH:mm:ss"), ParameterDirection.Input),
+                new OracleParameter(":BeginUsedDate", OracleDbType.NVarchar2, detailEntity.BEGINUSEDDATE.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), ParameterDirection.Input),
                 new OracleParameter(":Remarks", OracleDbType.NVarchar2, detailEntity.REMARKS, ParameterDirection.Input),
                 new OracleParameter(":AccountID", OracleDbType.Int32, detailEntity.ACCOUNTID, ParameterDirection.Input),
-                new OracleParameter(":CreateTime", OracleDbType.NVarchar2, detailEntity.CREATETIME.ToString("yyyy-MM-dd HH:mm:ss"), ParameterDirection.Input),
+                new OracleParameter(":CreateTime", OracleDbType.NVarchar2, detailEntity.CREATETIME.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), ParameterDirection.Input),
                 new OracleParameter(":CreateUserID", OracleDbType.Int32, detailEntity.CREATEUSERID, ParameterDirection.Input),
-                new OracleParameter(":UpdateTime", OracleDbType.NVarchar2, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), ParameterDirection.Input),
+                new OracleParameter(":UpdateTime", OracleDbType.NVarchar2, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), ParameterDirection.Input),
                 new OracleParameter(":UpdateUserID", OracleDbType.Int32, user.UserID, ParameterDirection.Input),
                 new OracleParameter(":GroutingLineDetailID", OracleDbType.Int32, detailEntity.GROUTINGLINEDETAILID, ParameterDirection.Input),
                  new OracleParameter(":OPTimeStamp", OracleDbType.TimeStamp, detailEntity.OPTIMESTAMP, ParameterDirection.Input)
@@ -174,12 +175,12 @@ namespace Brisalin.LANLEVO.PRD.Service.PCModuleLogic
                 new OracleParameter(":GoodsID", OracleDbType.Int32, detailEntity.GOODSID, ParameterDirection.Input),
                 new OracleParameter(":GroutingCount", OracleDbType.Decimal, detailEntity.GROUTINGCOUNT, ParameterDirection.Input),
                 new OracleParameter(":GMouldStatus", OracleDbType.Int32, detailEntity.MOULDSTATUS, ParameterDirection.Input),
-                new OracleParameter(":BeginUsedDate", OracleDbType.NVarchar2, detailEntity.BEGINUSEDDATE.ToString("yyyy-MM-dd HH:mm:ss"), ParameterDirection.Input),
+                new OracleParameter(":BeginUsedDate", OracleDbType.NVarchar2, detailEntity.BEGINUSEDDATE.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), ParameterDirection.Input),
                 new OracleParameter(":Remarks", OracleDbType.NVarchar2, detailEntity.REMARKS, ParameterDirection.Input),
                 new OracleParameter(":AccountID", OracleDbType.Int32, detailEntity.ACCOUNTID, ParameterDirection.Input),
-                new OracleParameter(":CreateTime", OracleDbType.NVarchar2, detailEntity.CREATETIME.ToString("yyyy-MM-dd HH:mm:ss"), ParameterDirection.Input),
+                new OracleParameter(":CreateTime", OracleDbType.NVarchar2, detailEntity.CREATETIME.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), ParameterDirection.Input),
                 new OracleParameter(":CreateUserID", OracleDbType.Int32, detailEntity.CREATEUSERID, ParameterDirection.Input),
-                new OracleParameter(":UpdateTime", OracleDbType.NVarchar2, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), ParameterDirection.Input),
+                new OracleParameter(":UpdateTime", OracleDbType.NVarchar2, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), ParameterDirection.Input),
                 new OracleParameter(":UpdateUserID", OracleDbType.Int32, user.UserID, ParameterDirection.Input),
                 new OracleParameter(":GroutingLineDetailID", OracleDbType.Int32, detailEntity.GROUTINGLINEDETAILID, ParameterDirection.Input),
                  new OracleParameter(":OPTimeStamp", OracleDbType.TimeStamp, detailEntity.OPTIMESTAMP, ParameterDirection.Input)
